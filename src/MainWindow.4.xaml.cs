@@ -1,0 +1,255 @@
+using FluentFTP;
+using FluentFTP.Exceptions;
+using FluentFTP.Proxy.AuthProxy;
+using ZenveTro.ApiWindow;
+using ZenveTro.Localization;
+using ZenveTro.RemoteCopy;
+using System.IO;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ZenveTro;
+
+public partial class MainWindow : Window
+{
+    private sealed partial class cz
+    {
+        internal async Task RenameAsync()
+        {
+            // The rename was prepared against a particular host, user and password; if any of
+            // these has changed since, the parent listing and paths may belong to another server,
+            // so the rename is refused.
+            if (renameHost != agf.aga._host || renameUser != agf.aga._user || renamePassword != agf.aga._pass)
+            {
+                throw new InvalidOperationException(L.T("서버 연결이 변경되었습니다. 파일을 다시 선택해 주세요."));
+            }
+
+            AsyncFtpClient asyncFtpClient = agf.aga._ftpClient ?? throw new InvalidOperationException(L.T("FTP 연결이 없습니다."));
+            FtpListItem[] source = await asyncFtpClient.GetListing(FtpPathPolicy.Checked(MainWindow.NormalizeRemotePath(parent)));
+            Func<FtpListItem, bool> predicate;
+            // The name-matching predicate is built once and cached in agc, so later calls reuse
+            // the same delegate.
+            if ((predicate = agf.agc) == null)
+            {
+                predicate = (agf.agc = ((FtpListItem entry) => string.Equals(entry.Name, agf.newName, StringComparison.Ordinal)));
+            }
+
+            // The name is checked three ways before renaming: an exact ordinal match in the parent
+            // listing, then FileExists and DirectoryExists on the new path. Any hit ends in
+            // RenameNameConflictException instead of letting the rename replace an existing entry.
+            if (!source.Any(predicate))
+            {
+                if (!(await asyncFtpClient.FileExists(FtpPathPolicy.Checked(newPath))))
+                {
+                    if (!(await asyncFtpClient.DirectoryExists(FtpPathPolicy.Checked(newPath))))
+                    {
+                        await asyncFtpClient.Rename(FtpPathPolicy.Checked(oldPath), FtpPathPolicy.Checked(newPath));
+                        return;
+                    }
+                }
+            }
+
+            throw new RenameNameConflictException();
+        }
+    }
+
+    private sealed class CopyScope
+    {
+        public bool finished;
+
+        public RemoteCopyProgressWindow window;
+
+        public string[] selected;
+
+        public string target;
+
+        public CancellationTokenSource cancel;
+
+        public bool move;
+
+        public bool skipAll;
+
+        public bool overwriteAll;
+
+        public MainWindow owner;
+
+        public Progress<LocalFileCopy.Status> progress;
+
+        internal void ReportProgress(LocalFileCopy.Status s)
+        {
+            // Progress reports that arrive after the copy has finished are dropped so the window
+            // is not updated after completion.
+            if (!finished)
+            {
+                window.ReportLocal(s);
+            }
+        }
+
+        internal LocalFileCopy.Plan BuildPlan()
+        {
+            // The last argument is the inverse of move, so a copy and a move build different
+            // plans.
+            return LocalFileCopy.Build(selected, target, cancel.Token, !move);
+        }
+
+        internal async Task<bool> ConfirmOverwriteAsync(string path)
+        {
+            OverwritePromptScope prompt = new OverwritePromptScope();
+            prompt.scope = this;
+            prompt.path = path;
+            // The apply-to-all answers are checked before any dialog, so once either flag is set
+            // no further prompt is shown for the rest of the copy.
+            if (skipAll)
+            {
+                return false;
+            }
+            if (overwriteAll)
+            {
+                return true;
+            }
+            // The dialog has to run on the window's dispatcher thread, while the copy calls this
+            // from its own context.
+            return await owner.Dispatcher.InvokeAsync(new Func<bool>(prompt.AskOverwrite));
+        }
+
+        /// <summary>
+        /// An item counts as removed only when it was among the selected paths and neither a file
+        /// nor a directory still exists there.
+        /// </summary>
+        internal bool WasRemoved(FileItem item)
+        {
+            string text;
+            if (selected.AsSpan().Contains(item.FullPath))
+            {
+                string fullPath = item.FullPath;
+                if (!File.Exists(fullPath))
+                {
+                    text = item.FullPath;
+                    return !Directory.Exists(text);
+                }
+            }
+            return false;
+        }
+    }
+
+    private sealed class CopyPlanScope
+    {
+        public LocalFileCopy.Plan plan;
+
+        public CopyScope scope;
+
+        internal Task<LocalFileCopy.Result> ExecuteAsync()
+        {
+            return LocalFileCopy.ExecuteAsync(plan, scope.move, scope.ConfirmOverwriteAsync, scope.progress, scope.cancel.Token, !scope.move);
+        }
+    }
+
+    private sealed class OverwritePromptScope
+    {
+        public string? path;
+
+        public CopyScope scope;
+
+        internal bool AskOverwrite()
+        {
+            // A cancellation that arrives while the prompt is queued on the dispatcher throws here
+            // rather than showing the dialog.
+            scope.cancel.Token.ThrowIfCancellationRequested();
+            bool? flag = scope.owner.ShowOverwriteDialog(Path.GetFileName(path), out bool applyToAll, scope.window);
+            // With apply-to-all ticked, exactly one of overwriteAll and skipAll becomes true; a
+            // dismissed dialog (null) counts as skip for all.
+            if (applyToAll)
+            {
+                scope.overwriteAll = flag.GetValueOrDefault();
+                scope.skipAll = !flag.GetValueOrDefault();
+            }
+            // A null result from the dialog is treated as "do not overwrite".
+            return flag.GetValueOrDefault();
+        }
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private partial struct fr : IAsyncStateMachine
+    {
+        public int state;
+
+        public AsyncTaskMethodBuilder builder;
+
+        public MainWindow owner;
+
+        private ba copyContext;
+
+        private bb sessionContext;
+
+        private bc stepContext;
+
+        private FileItem[] items;
+
+        private CancellationTokenSource cancellation;
+
+        private CancellationToken token;
+
+        private int completedCount;
+
+        private int failedCount;
+
+        private int skippedCount;
+
+        private bool cancelled;
+
+        private bool succeeded;
+
+        private object? caughtException;
+
+        private int caughtState;
+
+        private SshServerCopySession? session;
+
+        private List<RemoteCopyPlan> plans;
+
+        private bool skipAll;
+
+        private bool overwriteAll;
+
+        private TaskAwaiter<SshServerCopySession> sessionAwaiter;
+
+        private object? innerException;
+
+        private int innerState;
+
+        private IEnumerator<FileItem[]>? batchEnumerator;
+
+        private TaskAwaiter taskAwaiter;
+
+        private FileItem[] batch;
+
+        private int index;
+
+        private FileItem item;
+
+        private List<RemoteCopyStep> steps;
+
+        private List<RemoteCopyPlan>.Enumerator planEnumerator;
+
+        private bool overwrite;
+
+        private string targetPath;
+
+        private IDisposable? firstDisposable;
+
+        private IDisposable? secondDisposable;
+
+        private TaskAwaiter<bool> boolAwaiter;
+
+        private object lockObject;
+
+        private List<RemoteCopyStep>.Enumerator stepEnumerator;
+
+        private ValueTaskAwaiter valueTaskAwaiter;
+    }
+}
