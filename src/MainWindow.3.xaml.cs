@@ -18,7 +18,6 @@ using System.Windows.Automation;
 using System.Windows.Automation.Peers;
 using System.Windows.Automation.Provider;
 using Renci.SshNet;
-using BriravanStation.SecureFileWidget;
 using ZenveTro.Localization;
 namespace ZenveTro
 {

@@ -1,7 +1,5 @@
 using FluentFTP;
 using FluentFTP.Exceptions;
-using FluentFTP.Proxy.AuthProxy;
-using ZenveTro.ApiWindow;
 using ZenveTro.Localization;
 using ZenveTro.RemoteCopy;
 using System.IO;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using ZenveTro.Abstractions;
 using ZenveTro.Localization;
 
 namespace ZenveTro;

@@ -6,6 +6,8 @@ using Renci.SshNet.Common;
 
 namespace ZenveTro;
 
+internal enum TransferFailureKind { Other, LocalAccess, LocalCapacity, RemoteAccess, RemoteCapacity, RemoteWrite }
+
 internal sealed class TransferCapacityException : IOException
 {
     public TransferCapacityException(string message, bool remote) : base(message)

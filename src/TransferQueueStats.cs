@@ -105,3 +105,5 @@ public sealed class ActiveTransferIndex<T> where T : class
 
     public void Clear() { lock (gate) entries.Clear(); }
 }
+
+public enum TransferPhase { Active, Waiting, Completed, Terminal }

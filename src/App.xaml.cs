@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ZenveTro;
+
+public partial class App : Application
+{
+}
