@@ -61,8 +61,10 @@ public partial class MainWindow
     {
         DisposeTrayIcon();
         _ftpConnectionReady = false;
-        try { _ftpClient?.Dispose(); } catch { }
+        // Disposing says goodbye to the server, which must not hold up the exit.
+        var client = _ftpClient;
         _ftpClient = null;
+        if (client != null) _ = Task.Run(() => { try { client.Dispose(); } catch { } });
         DisposeNewFileSsh();
     }
 
@@ -234,59 +236,23 @@ public partial class MainWindow
     private Task ExecuteFtpAsync(Func<Task> operation) =>
         ExecuteFtpAsync(async () => { await operation(); return true; });
 
+    private Task<T> ExecuteFtpAsync<T>(Func<Task<T>> operation) =>
+        RunOnFtpAsync(operation, IsRecoverableFtpConnectionError, CancellationToken.None, "FTP");
+
+    /// <summary>Reads retry in more cases than writes, and only while keepTrying holds.</summary>
+    private Task<T> ExecuteFtpReadAsync<T>(Func<Task<T>> operation, Func<bool> keepTrying) =>
+        RunOnFtpAsync(operation, ex => IsRecoverableFtpReadError(ex) && keepTrying(), CancellationToken.None, "FTP");
+
+    /// <summary>A transfer holds the connection for the whole file; its retry resumes it unless it was cancelled.</summary>
+    private Task ExecuteFtpTransferAsync(Func<Task> operation, CancellationToken token, string name) =>
+        RunOnFtpAsync(async () => { await operation(); return true; },
+            ex => !token.IsCancellationRequested && IsRecoverableFtpConnectionError(ex), token, name);
+
     /// <summary>
     /// Runs one operation on the shared connection under _ftpMutex, and once more after
-    /// reconnecting when the connection broke.
+    /// reconnecting when the failure says the connection broke.
     /// </summary>
-    private async Task<T> ExecuteFtpAsync<T>(Func<Task<T>> operation)
-    {
-        await _ftpMutex.WaitAsync();
-        try
-        {
-            for (var attempt = 0; ; attempt++)
-            {
-                try
-                {
-                    await EnsureFtpConnectedLockedAsync();
-                    return await operation();
-                }
-                catch (Exception ex) when (attempt == 0 && IsRecoverableFtpConnectionError(ex))
-                {
-                    Log(L.F($"FTP 연결 재시도: {GetFtpExceptionDetails(ex)}"));
-                    await DisconnectFtpLockedAsync();
-                }
-            }
-        }
-        finally { _ftpMutex.Release(); }
-    }
-
-    /// <summary>Like ExecuteFtpAsync for reads, which retry in more cases, while keepTrying holds.</summary>
-    private async Task<T> ExecuteFtpReadAsync<T>(Func<Task<T>> operation, Func<bool> keepTrying)
-    {
-        await _ftpMutex.WaitAsync();
-        try
-        {
-            for (var attempt = 0; ; attempt++)
-            {
-                try
-                {
-                    await EnsureFtpConnectedLockedAsync();
-                    return await operation();
-                }
-                catch (Exception ex) when (attempt == 0 && IsRecoverableFtpReadError(ex) && keepTrying())
-                {
-                    await DisconnectFtpLockedAsync();
-                }
-            }
-        }
-        finally { _ftpMutex.Release(); }
-    }
-
-    /// <summary>
-    /// A transfer holds the connection for the whole file. After a broken connection it is
-    /// tried once more (the transfers resume), unless it was cancelled.
-    /// </summary>
-    private async Task ExecuteFtpTransferAsync(Func<Task> operation, CancellationToken token, string name)
+    private async Task<T> RunOnFtpAsync<T>(Func<Task<T>> operation, Func<Exception, bool> retry, CancellationToken token, string name)
     {
         await _ftpMutex.WaitAsync(token);
         try
@@ -296,12 +262,11 @@ public partial class MainWindow
                 try
                 {
                     await EnsureFtpConnectedLockedAsync();
-                    await operation();
-                    return;
+                    return await operation();
                 }
-                catch (Exception ex) when (attempt == 0 && !token.IsCancellationRequested && IsRecoverableFtpConnectionError(ex))
+                catch (Exception ex) when (attempt == 0 && retry(ex))
                 {
-                    Log(L.F($"전송 연결 재시도: {name} ({GetFtpExceptionDetails(ex)})"));
+                    Log(L.F($"연결 재시도 ({name}): {GetFtpExceptionDetails(ex)}"));
                     await DisconnectFtpLockedAsync();
                 }
             }
