@@ -75,6 +75,7 @@ public partial class MainWindow
             {
                 window.SetPlanning(L.T("SSH 서버 경로 및 권한 확인 중…"));
                 await using SshServerCopySession session = await SshServerCopySession.ConnectAsync(_host, _user, _pass, _loginSshHostKey, token, 59122);
+                if (_loginSshHostKey.Length == 0) _loginSshHostKey = session.HostKey;
 
                 // Sources are validated in groups of eight, so one call never carries an unbounded
                 // list of paths.
