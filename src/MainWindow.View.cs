@@ -194,7 +194,7 @@ public partial class MainWindow
 
     private void UpdateLoginInfo()
     {
-        txtLoginInfo.Text = _ftpConnectionReady ? L.F($"{_user}@{_host}") : L.T("로그인하려면 클릭하세요");
+        txtLoginInfo.Text = _ftpConnectionReady ? _user + "@" + _host : L.T("로그인하려면 클릭하세요");
     }
 
     /// <summary>Same settings as ReloginWindow's connection.</summary>
