@@ -57,6 +57,12 @@ public partial class MainWindow
         SendToTray();
     }
 
+    /// <summary>Minimising goes to the tray as well, except while a transfer keeps the window in the taskbar.</summary>
+    private void MainWindow_StateChanged(object? sender, EventArgs e)
+    {
+        if (WindowState == WindowState.Minimized && !TransferWorkBusy) SendToTray();
+    }
+
     private void MainWindow_Closed(object? sender, EventArgs e)
     {
         DisposeTrayIcon();
