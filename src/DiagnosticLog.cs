@@ -3,7 +3,7 @@ namespace ZenveTro;
 /// <summary>설정 파일 옆의 진단 로그(log.txt). 비밀번호는 Redact로 가린 뒤에 넘겨야 한다.</summary>
 public sealed class DiagnosticLog
 {
-    private readonly object gate = new();
+    private static readonly object gate = new();
 
     public string FilePath { get; } = Path.Combine(AppSettings.Folder, "log.txt");
 

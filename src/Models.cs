@@ -33,3 +33,32 @@ public sealed class RenameNameConflictException() : IOException(Localization.L.T
 public sealed record BatchOperationStep<T>(T Item, int Total, int Processed, int Succeeded, int Failed, bool Active);
 
 public sealed record BatchOperationResult(int Total, int Processed, int Succeeded, int Failed, bool Stopped);
+
+/// <summary>항목을 하나씩 처리하는 일괄 작업(휴지통 복원/삭제). 실패는 세고 다음 항목으로 넘어간다.</summary>
+internal static class BatchOperation
+{
+    /// <summary>항목마다 처리 직전(Active)과 직후에 report를 부르고, 항목 사이마다 stopRequested를 본다.</summary>
+    public static async Task<BatchOperationResult> RunAsync<T>(IReadOnlyList<T> items, Func<T, Task> operation,
+        Action<BatchOperationStep<T>> report, Func<bool> stopRequested, Action<T, Exception> failed)
+    {
+        int processed = 0, succeeded = 0, failures = 0;
+        foreach (var item in items)
+        {
+            if (stopRequested()) return new(items.Count, processed, succeeded, failures, true);
+            report(new(item, items.Count, processed, succeeded, failures, true));
+            try
+            {
+                await operation(item);
+                succeeded++;
+            }
+            catch (Exception ex)
+            {
+                failures++;
+                failed(item, ex);
+            }
+            processed++;
+            report(new(item, items.Count, processed, succeeded, failures, false));
+        }
+        return new(items.Count, processed, succeeded, failures, false);
+    }
+}

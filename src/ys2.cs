@@ -531,6 +531,25 @@ namespace ZenveTro
             }
         }
 
+        /// <summary>항목을 불러와 하나씩 처리합니다. 실패한 항목은 세고 진단 로그에 남긴 뒤 다음 항목으로 넘어가며,
+        /// 중지 요청은 항목 사이에서 받습니다. 끝나면 목록 갱신 단계를 거쳐 Finish로 결과를 보입니다.</summary>
+        public async Task RunAsync(Func<Task<List<FileItem>>> loadItems, Func<FileItem, Task> operation)
+        {
+            var items = await loadItems();
+            var log = new DiagnosticLog();
+            var result = await BatchOperation.RunAsync(items, operation, Report, () => StopRequested,
+                (item, ex) => log.Append($"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {Title}: {item.Name} - {ex.Message}"));
+            SetRefreshing();
+            Finish(result);
+        }
+
+        /// <summary>작업을 끝내고 오류 문장을 그대로 보입니다.</summary>
+        public void ShowFailure(string text)
+        {
+            Finish(null);
+            state.Text = text;
+        }
+
         public void SetRefreshing()
         {
             // After the batch ends, the server list is still being refreshed. Stopping is blocked
