@@ -121,7 +121,7 @@ public partial class MainWindow
             if (client == null)
             {
                 string? address = UiDialogHelper.ShowTextInput(this, L.T("서버 접속"), L.T("접속할 서버 주소를 입력하세요."),
-                    L.T("다음"), L.T("취소"), _host.Length > 0 ? _host : host, false);
+                    L.T("다음"), L.T("취소"), _host.Length > 0 ? _host : host, true);
                 if (string.IsNullOrWhiteSpace(address)) return;
                 host = address.Trim();
                 var login = new ReloginWindow(host, _user.Length > 0 ? _user : user) { Owner = this };
@@ -665,8 +665,14 @@ public partial class MainWindow
 
     private void RenameTextBox_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
-        if (sender is TextBox box && box.IsVisible)
-            Dispatcher.BeginInvoke(() => { box.Focus(); box.SelectAll(); }, DispatcherPriority.Input);
+        // Like the rename dialog: a file's name is selected without its extension.
+        if (sender is not TextBox { IsVisible: true } box) return;
+        Dispatcher.BeginInvoke(() =>
+        {
+            box.Focus();
+            int dot = box.Text.LastIndexOf('.');
+            box.Select(0, box.DataContext is FileItem { IsDirectory: false } && dot > 0 ? dot : box.Text.Length);
+        }, DispatcherPriority.Input);
     }
     #endregion
 
