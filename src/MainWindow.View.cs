@@ -37,6 +37,8 @@ public partial class MainWindow
     #region Start and close
     private void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
+        // The start window does not come through the code's WindowPolicy.Prepare calls.
+        WindowPolicy.Prepare(this);
         // The local side starts on the desktop; the drive box and the tree select it.
         _currentLocalPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
         InitLocalTree();
@@ -608,7 +610,9 @@ public partial class MainWindow
     /// <summary>A header click sorts by its column; a second click on the same column reverses it.</summary>
     private void ColumnHeader_Click(object sender, RoutedEventArgs e)
     {
-        if (e.OriginalSource is not GridViewColumnHeader { Tag: string column }) return;
+        if (e.OriginalSource is not GridViewColumnHeader { Column: { } clicked } || ((ListView)sender).View is not GridView view) return;
+        // The columns are name, size and modified, in that order.
+        string column = view.Columns.IndexOf(clicked) switch { 1 => "Size", 2 => "Modified", _ => "Name" };
         if (sender == lvLocal)
         {
             _localSortColumn = _localSortColumn == column ? "-" + column : column;
@@ -724,6 +728,8 @@ public partial class MainWindow
     private void OnDisplayLanguageChanged(object? sender, EventArgs e)
     {
         ZenveTro.Localization.WindowPolicy.Apply(this);
+        // The normal remote menu is not attached to the list while the trash is shown.
+        ZenveTro.Localization.WindowPolicy.Apply(remoteNormalContextMenu);
         menuKoreanLanguage.IsChecked = !L.IsEnglish;
         menuEnglishLanguage.IsChecked = L.IsEnglish;
         txtLog.Text = string.Concat(_localizedLog.Select(x => $"[{x.Time:HH:mm:ss}] {L.Display(x.Message)}{Environment.NewLine}"));
