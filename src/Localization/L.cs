@@ -50,6 +50,8 @@ public static class L
     private static string Translate(string text, Dictionary<string, string> map)
     {
         if (map.TryGetValue(text, out var exact)) return exact;
+        // 한글이 없는 글자(파일 이름, 숫자 등)는 한국어 키에 맞을 수 없다.
+        if (ReferenceEquals(map, English) && !text.Any(c => c is >= '가' and <= '힣')) return text;
         foreach (var (from, to) in map)
         {
             if (!from.Contains('{')) continue;
