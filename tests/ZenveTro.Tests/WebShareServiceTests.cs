@@ -25,6 +25,7 @@ public sealed class WebShareServiceTests : IDisposable
     public void Dispose()
     {
         _app.Kill();
+        _app.WaitForExit();
         _app.Dispose();
     }
 
@@ -37,7 +38,7 @@ public sealed class WebShareServiceTests : IDisposable
         Assert.All(links, x => Assert.StartsWith(_host + "/s/", x.Url));
 
         var list = await service.GetSharesAsync();
-        Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), list.Today);
+        Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), list.Today);
         Assert.Equal(links.Select(x => x.Url).Order(), list.Shares.Select(x => x.Url).Order());
         Assert.All(list.Shares, x => Assert.Equal(("2099-01-31", false), (x.ExpiresDate, x.Expired)));
 
