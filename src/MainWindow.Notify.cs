@@ -1,0 +1,216 @@
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Threading;
+using Renci.SshNet;
+using ZenveTro.Localization;
+using ZenveTro.Preview;
+
+namespace ZenveTro;
+
+public partial class MainWindow
+{
+    /// <summary>
+    /// The server appends one line per new file or folder: Unix seconds, F or D, and the FTP path,
+    /// separated by tabs (README "New-file log and search index").
+    /// </summary>
+    private const string NewFileEventLogPath = "/var/log/new-files.log";
+
+    private SshClient? _newFileSsh;
+    private NewFilesWindow? _newFilesWindow;
+    private PreviewWindow? _previewWindow;
+    private WebShareWindow? _webShareWindow;
+    private DispatcherTimer? _newFileTimer;
+    private CancellationTokenSource? _newFileCts;
+
+    #region 신규파일 알림
+    /// <summary>Checks right after login, then once a minute.</summary>
+    private void StartNewFileChecks()
+    {
+        // A new login drops the previous account's client and timer.
+        DisposeNewFileSsh();
+        _dismissedNewFileEventKeys.UnionWith(AppSettings.Config.DismissedNewFileEvents);
+        var token = (_newFileCts = new CancellationTokenSource()).Token;
+        _newFileTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        _newFileTimer.Tick += async (_, _) => await RunNewFileCheckAsync(token, notify: true);
+        _newFileTimer.Start();
+        // The first check only fills the list; balloons are for files that arrive afterwards.
+        _ = RunNewFileCheckAsync(token, notify: false);
+    }
+
+    private async Task RunNewFileCheckAsync(CancellationToken token, bool notify)
+    {
+        try { await _newFilePollLock.WaitAsync(token); }
+        catch (OperationCanceledException) { return; }
+        try { await CheckNewFileEventsAsync(token, notify); }
+        finally { _newFilePollLock.Release(); }
+    }
+
+    private void DisposeNewFileSsh()
+    {
+        _newFileTimer?.Stop();
+        _newFileCts?.Cancel();
+        try { _newFileSsh?.Dispose(); } catch { }
+        _newFileSsh = null;
+    }
+
+    /// <summary>
+    /// SSH with the login account on port 59122. The first connection after a login records the
+    /// server's host key; later connections must present the same key.
+    /// </summary>
+    private async Task<SshClient> ConnectLoginSshAsync(CancellationToken token)
+    {
+        var client = new SshClient(_host, 59122, _user, _pass);
+        client.ConnectionInfo.Timeout = TimeSpan.FromSeconds(5);
+        var refused = false;
+        client.HostKeyReceived += (_, e) =>
+        {
+            // Same text form as SshServerCopySession.HostKey.
+            var key = e.HostKeyName + " SHA256:" + e.FingerPrintSHA256;
+            if (_loginSshHostKey.Length == 0) _loginSshHostKey = key;
+            refused = !(e.CanTrust = _loginSshHostKey == key);
+        };
+        try
+        {
+            await client.ConnectAsync(token);
+            return client;
+        }
+        catch (Exception ex)
+        {
+            client.Dispose();
+            if (refused) throw new IOException(L.T("SSH 서버의 호스트 키가 로그인 때와 다릅니다. 연결을 거부했습니다."), ex);
+            throw;
+        }
+    }
+
+    /// <summary>The client is kept between checks and opened again once it has dropped.</summary>
+    private async Task<string> ReadNewFileEventLogAsync(CancellationToken token)
+    {
+        if (_newFileSsh is not { IsConnected: true })
+        {
+            _newFileSsh?.Dispose();
+            _newFileSsh = await ConnectLoginSshAsync(token);
+        }
+        var client = _newFileSsh;
+        try
+        {
+            // Only the tail is read; older lines fall outside the 24-hour window anyway.
+            return await Task.Run(() =>
+            {
+                using var cmd = SshReadCommand.Run(client, $"tail -n 2000 {NewFileEventLogPath} 2>/dev/null");
+                return cmd.Result;
+            }, token);
+        }
+        // Logout and close dispose the client under a running read: that is a cancellation.
+        catch (Exception) when (token.IsCancellationRequested)
+        {
+            throw new OperationCanceledException(token);
+        }
+    }
+
+    /// <summary>"1767225600\tF\t/docs/a.txt" gives a file event; any other shape gives null.</summary>
+    private static NewFileEvent? ParseNewFileEvent(string line)
+    {
+        var parts = line.Split('\t', 3);
+        // Unsigned seconds keep a stray number inside the range DateTimeOffset accepts.
+        if (parts.Length != 3 || !uint.TryParse(parts[0], out var seconds) || parts[1] is not ("F" or "D")
+            || !parts[2].StartsWith('/') || parts[2].TrimEnd('/').Length == 0 || parts[2].Contains('\0'))
+        {
+            return null;
+        }
+        var path = parts[2].TrimEnd('/');
+        // The line itself is the event's key, so the same line read again is the same event.
+        return new NewFileEvent
+        {
+            EventKey = line,
+            FtpPath = path,
+            Name = path[(path.LastIndexOf('/') + 1)..],
+            IsDirectory = parts[1] == "D",
+            Timestamp = DateTimeOffset.FromUnixTimeSeconds(seconds).LocalDateTime
+        };
+    }
+
+    /// <summary>The same file or folder, whichever event reported it.</summary>
+    private static string GetNewFileIdentityKey(NewFileEvent item) =>
+        (item.IsDirectory ? "D|" : "F|") + NormalizeRemotePath(item.FtpPath);
+
+    /// <summary>
+    /// Every event is marked seen at once, so one of our own uploads stays hidden after its
+    /// suppression expires. The list keeps the newest first.
+    /// </summary>
+    private void MergeNewFileEvents(IEnumerable<NewFileEvent> parsed, List<NewFileEvent> actuallyNew)
+    {
+        foreach (var item in parsed)
+        {
+            if (_dismissedNewFileEventKeys.Contains(item.EventKey) || !_seenNewFileEventKeys.Add(item.EventKey) || IsOwnUploadedEvent(item))
+            {
+                continue;
+            }
+            actuallyNew.Add(item);
+            _newFileEvents.Insert(0, item);
+        }
+        UpdateNewFileButton();
+    }
+
+    private void ShowNewFileNotification(IReadOnlyList<NewFileEvent> items)
+    {
+        ShowNewFileTrayNotification(items);
+        UpdateNewFileButton();
+    }
+
+    /// <summary>Keys older than the 24-hour window are not saved again; their events never come back.</summary>
+    private void SaveDismissedNewFileEvents()
+    {
+        var cutoff = DateTime.Now.AddHours(-24);
+        AppSettings.Config.DismissedNewFileEvents = _dismissedNewFileEventKeys
+            .Where(key => ParseNewFileEvent(key)?.Timestamp >= cutoff)
+            .ToList();
+        AppSettings.SaveConfig();
+    }
+    #endregion
+
+    #region 검색
+    private void MenuSearch_Click(object sender, RoutedEventArgs e)
+    {
+        if (string.IsNullOrWhiteSpace(_host) || string.IsNullOrWhiteSpace(_user))
+        {
+            UiDialogHelper.ShowNotice(this, L.T("검색"), L.T("먼저 BRIRAVAN Station 서버에 로그인해 주세요."));
+            return;
+        }
+
+        var window = new SearchWindow(SearchIndexAsync) { Owner = this };
+        if (WindowPolicy.Prepare(window).ShowDialog() == true && window.SelectedPath is { } path)
+        {
+            // A result is opened like a new-file event: its folder is loaded and the entry selected.
+            _ = NavigateToNewFileEventAsync(new NewFileEvent { FtpPath = path, IsDirectory = window.SelectedIsDirectory });
+        }
+    }
+
+    /// <summary>
+    /// Runs the server's index search with the keyword as one single-quoted argument; a quote
+    /// inside it is closed, escaped and reopened, so "it's" becomes 'it'\''s'.
+    /// </summary>
+    private async Task<IReadOnlyList<SearchItem>> SearchIndexAsync(string keyword)
+    {
+        using var client = await ConnectLoginSshAsync(CancellationToken.None);
+        var text = await Task.Run(() =>
+        {
+            using var cmd = SshReadCommand.Run(client, "index-search '" + keyword.Replace("'", "'\\''") + "'");
+            return cmd.Result.Length > 0 ? cmd.Result
+                : throw new InvalidOperationException(cmd.Error.Trim() is { Length: > 0 } error ? error : L.T("검색에 실패했습니다."));
+        });
+        var response = JsonSerializer.Deserialize<IndexSearchResponse>(text)
+            ?? throw new InvalidOperationException(L.T("검색 응답이 비어 있습니다."));
+        if (!response.ok)
+        {
+            throw new InvalidOperationException(response.error ?? L.T("검색에 실패했습니다."));
+        }
+        if (response.limited)
+        {
+            Log(L.T("검색 결과가 많아 일부만 표시합니다."));
+        }
+        return (response.results ?? [])
+            .Select(x => new SearchItem { Name = x.name, FullPath = x.path, IsDirectory = x.is_dir })
+            .ToList();
+    }
+    #endregion
+}
