@@ -4,6 +4,7 @@ using System.Windows.Threading;
 using Renci.SshNet;
 using ZenveTro.Localization;
 using ZenveTro.Preview;
+using ZenveTro.Updates;
 
 namespace ZenveTro;
 
@@ -196,21 +197,84 @@ public partial class MainWindow
         {
             using var cmd = SshReadCommand.Run(client, "index-search '" + keyword.Replace("'", "'\\''") + "'");
             return cmd.Result.Length > 0 ? cmd.Result
-                : throw new InvalidOperationException(cmd.Error.Trim() is { Length: > 0 } error ? error : L.T("검색에 실패했습니다."));
+                : throw new InvalidOperationException(cmd.Error.Trim() is { Length: > 0 } error ? error : L.T("검색 중 오류가 발생했습니다."));
         });
-        var response = JsonSerializer.Deserialize<IndexSearchResponse>(text)
-            ?? throw new InvalidOperationException(L.T("검색 응답이 비어 있습니다."));
-        if (!response.ok)
+        var response = JsonSerializer.Deserialize<IndexSearchResponse>(text);
+        if (response is not { ok: true })
         {
-            throw new InvalidOperationException(response.error ?? L.T("검색에 실패했습니다."));
+            throw new InvalidOperationException(response?.error ?? L.T("검색 중 오류가 발생했습니다."));
         }
         if (response.limited)
         {
             Log(L.T("검색 결과가 많아 일부만 표시합니다."));
         }
+        // A root login does not see results outside its area, as in browsing.
         return (response.results ?? [])
+            .Where(x => TryGetAllowedRemotePath(x.path, out _))
             .Select(x => new SearchItem { Name = x.name, FullPath = x.path, IsDirectory = x.is_dir })
             .ToList();
+    }
+    #endregion
+
+    #region 온라인 업데이트
+    /// <summary>At start the check stays quiet unless a newer release is found.</summary>
+    private async void MainWindow_OnlineUpdateLoaded(object sender, RoutedEventArgs e)
+    {
+        Loaded -= MainWindow_OnlineUpdateLoaded;
+        if (!OnlineUpdateService.IsConfigured) return;
+        try
+        {
+            if (await OnlineUpdateService.CheckAsync() is { } found) await OfferOnlineUpdateAsync(found);
+        }
+        catch (Exception ex)
+        {
+            Log(L.F($"업데이트 확인 실패: {ex.Message}"));
+        }
+    }
+
+    /// <summary>Nothing new, a failed check and an empty feed address are all said in the window.</summary>
+    private async void MenuOnlineUpdate_Click(object sender, RoutedEventArgs e)
+    {
+        FoundClientUpdate? found = null;
+        string? message = null;
+        try { found = await OnlineUpdateService.CheckAsync(); }
+        catch (Exception ex)
+        {
+            message = OnlineUpdateService.IsConfigured ? L.F($"업데이트 확인 실패: {ex.Message}") : ex.Message;
+        }
+
+        if (found is null)
+        {
+            WindowPolicy.Prepare(new OnlineUpdateWindow(this, null, message)).ShowDialog();
+            return;
+        }
+        await OfferOnlineUpdateAsync(found);
+    }
+
+    /// <summary>
+    /// The window refuses to install while transfers run. Installing downloads and verifies the
+    /// package with its progress in the log, starts the installer and closes this window for it.
+    /// </summary>
+    private async Task OfferOnlineUpdateAsync(FoundClientUpdate found)
+    {
+        if (WindowPolicy.Prepare(new OnlineUpdateWindow(this, found)).ShowDialog() != true) return;
+        try
+        {
+            var progress = new ThrottledProgress<UpdateDownloadProgress>(
+                p => Log(p.Verifying
+                    ? L.T("업데이트 파일 검증 중...")
+                    : L.F($"업데이트 다운로드 {p.ReceivedBytes * 100 / Math.Max(1, p.TotalBytes)}%")),
+                p => p.Verifying,
+                TimeSpan.FromSeconds(1));
+            var zipPath = await OnlineUpdateService.DownloadAsync(found, progress);
+            OnlineUpdateService.StartInstall(zipPath);
+            CloseForOnlineUpdate();
+        }
+        catch (Exception ex)
+        {
+            Log(L.F($"업데이트 설치 실패: {ex.Message}"));
+            UiDialogHelper.ShowNotice(this, L.T("온라인 업데이트"), ex.Message, isError: true);
+        }
     }
     #endregion
 }
