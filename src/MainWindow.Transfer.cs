@@ -650,7 +650,7 @@ public partial class MainWindow
             if (!await ExecuteFtpAsync(() =>
                 _ftpClient!.DirectoryExists(FtpPathPolicy.Checked(current))))
             {
-                using var _ = _ownFileOperations.Begin(current, isDirectory: true);
+                using var _ = _ownFileOperations.Begin(current, directory: true);
                 RegisterOwnUploadedEvent(current, isDirectory: true);
                 await ExecuteFtpAsync(() =>
                     _ftpClient!.CreateDirectory(FtpPathPolicy.Checked(current)));

@@ -67,7 +67,7 @@ internal sealed class OwnFileOperationAlerts
 
     private static string Normalize(string path) => path.Replace('\\', '/').TrimEnd('/');
 
-    public IDisposable Begin(string path, bool directory)
+    public IDisposable Begin(string path, bool directory = false)
     {
         // Start is backdated five seconds so change notifications timestamped slightly before
         // Begin still count as the app's own.
