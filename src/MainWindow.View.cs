@@ -8,7 +8,6 @@ using System.Windows.Threading;
 using FluentFTP;
 using FluentFTP.Exceptions;
 using Microsoft.Win32;
-using Renci.SshNet;
 using ZenveTro.Localization;
 using WinForms = System.Windows.Forms;
 
@@ -305,16 +304,13 @@ public partial class MainWindow
             UpdateQuotaInfo();
             return;
         }
-        string host = _host, user = _user, pass = _pass, place = IsRootLogin ? "/home" : "~";
+        string place = IsRootLogin ? "/home" : "~";
         try
         {
+            using var client = await ConnectLoginSshAsync(CancellationToken.None);
             var (used, free) = await Task.Run(() =>
             {
-                using var client = new SshClient(host, 59122, user, pass);
-                client.ConnectionInfo.Timeout = TimeSpan.FromSeconds(5);
-                client.Connect();
                 using var cmd = SshReadCommand.Run(client, "df -P -B1 " + place + " | tail -n 1");
-                client.Disconnect();
                 // Filesystem, size, used, available, capacity, mount point.
                 var fields = cmd.Result.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
                 return (long.Parse(fields[2]), long.Parse(fields[3]));
