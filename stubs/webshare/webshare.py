@@ -51,6 +51,7 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(code)
         self.send_header("Content-Type", ctype + "; charset=utf-8")
         self.send_header("Content-Length", str(len(data)))
+        self.send_header("Connection", "close")
         if sid:
             self.send_header("Set-Cookie", f"sid={sid}; Path=/; HttpOnly")
         self.end_headers()
