@@ -17,6 +17,20 @@ public partial class MainWindow : Window
 {
     private sealed partial class cz
     {
+        public string renameHost;
+
+        public string renameUser;
+
+        public string renamePassword;
+
+        public string parent;
+
+        public string oldPath;
+
+        public string newPath;
+
+        public agf agf;
+
         internal async Task RenameAsync()
         {
             // The rename was prepared against a particular host, user and password; if any of
@@ -54,6 +68,15 @@ public partial class MainWindow : Window
 
             throw new RenameNameConflictException();
         }
+    }
+
+    private sealed class agf
+    {
+        public MainWindow aga;
+
+        public Func<FtpListItem, bool>? agc;
+
+        public string newName;
     }
 
     private sealed class CopyScope
@@ -169,85 +192,5 @@ public partial class MainWindow : Window
             // A null result from the dialog is treated as "do not overwrite".
             return flag.GetValueOrDefault();
         }
-    }
-
-    [StructLayout(LayoutKind.Auto)]
-    private partial struct fr : IAsyncStateMachine
-    {
-        public int state;
-
-        public AsyncTaskMethodBuilder builder;
-
-        public MainWindow owner;
-
-        private ba copyContext;
-
-        private bb sessionContext;
-
-        private bc stepContext;
-
-        private FileItem[] items;
-
-        private CancellationTokenSource cancellation;
-
-        private CancellationToken token;
-
-        private int completedCount;
-
-        private int failedCount;
-
-        private int skippedCount;
-
-        private bool cancelled;
-
-        private bool succeeded;
-
-        private object? caughtException;
-
-        private int caughtState;
-
-        private SshServerCopySession? session;
-
-        private List<RemoteCopyPlan> plans;
-
-        private bool skipAll;
-
-        private bool overwriteAll;
-
-        private TaskAwaiter<SshServerCopySession> sessionAwaiter;
-
-        private object? innerException;
-
-        private int innerState;
-
-        private IEnumerator<FileItem[]>? batchEnumerator;
-
-        private TaskAwaiter taskAwaiter;
-
-        private FileItem[] batch;
-
-        private int index;
-
-        private FileItem item;
-
-        private List<RemoteCopyStep> steps;
-
-        private List<RemoteCopyPlan>.Enumerator planEnumerator;
-
-        private bool overwrite;
-
-        private string targetPath;
-
-        private IDisposable? firstDisposable;
-
-        private IDisposable? secondDisposable;
-
-        private TaskAwaiter<bool> boolAwaiter;
-
-        private object lockObject;
-
-        private List<RemoteCopyStep>.Enumerator stepEnumerator;
-
-        private ValueTaskAwaiter valueTaskAwaiter;
     }
 }

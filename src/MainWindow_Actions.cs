@@ -269,7 +269,7 @@ public partial class MainWindow
             }
             else if (!_isClipboardLocal && !pasteToLocal && !_isClipboardCut)
             {
-                await PasteRemoteCopiesWithProgressAsync();
+                await PasteRemoteCopyAsync();
                 return;
             }
             else
