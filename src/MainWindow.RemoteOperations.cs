@@ -158,7 +158,7 @@ public partial class MainWindow
                             if (step.IsDirectory)
                             {
                                 window.Report(currentStep, totalSteps, displayName, L.T("폴더 생성 중"), 0);
-                                await ExecuteFtpAsync(() => _ftpClient!.CreateDirectoryAsync(stepPath));
+                                await ExecuteFtpAsync(() => _ftpClient!.CreateDirectory(FtpPathPolicy.Checked(stepPath)));
                                 token.ThrowIfCancellationRequested();
                             }
                             else
