@@ -28,6 +28,8 @@ public partial class MainWindow
     /// <summary>Targets whose overwrite was agreed to when they were queued; anything else found there later is not replaced.</summary>
     private readonly HashSet<(string Local, string Remote)> _approvedOverwrites = new();
     private SshClient? _capacitySsh;
+    /// <summary>Set when the capacity session could not connect; the batch then goes on without reading free space.</summary>
+    private bool _capacityUnavailable;
     private OwnedWindowBlock? _mainWindowBlock;
     private long _nextOwnUploadCleanupTick;
 
@@ -175,7 +177,7 @@ public partial class MainWindow
         var (parent, _) = SplitRemoteUploadPath(remotePath);
         if (!await ReserveRemoteCapacityAsync(parent, TransferFailurePolicy.RequiredGrowth(size, existing)))
         {
-            StopTransferBatch(L.F($"서버 저장 공간이 부족하여 전송을 중지했습니다: {Path.GetFileName(localPath)}"));
+            StopTransferBatch(L.F($"남은 전송을 중지했습니다 ({L.T("서버 공간 부족")}): {Path.GetFileName(localPath)}"));
             return;
         }
         if (IsTransferBatchCancelled(batchVersion)) return;
@@ -209,7 +211,7 @@ public partial class MainWindow
         if (TransferFailurePolicy.Insufficient(LocalFreeSpace(localPath),
                 TransferFailurePolicy.RequiredGrowth(size, exists ? new FileInfo(localPath).Length : 0)))
         {
-            StopTransferBatch(L.F($"내 컴퓨터의 저장 공간이 부족하여 전송을 중지했습니다: {Path.GetFileName(localPath)}"));
+            StopTransferBatch(L.F($"남은 전송을 중지했습니다 ({L.T("로컬 공간 부족")}): {Path.GetFileName(localPath)}"));
             return;
         }
         if (IsTransferBatchCancelled(batchVersion)) return;
@@ -236,8 +238,11 @@ public partial class MainWindow
             lock (_remoteCapacity)
             {
                 Exception? failure = null;
-                // A reading older than a minute is taken again.
-                if (!_remoteCapacity.TryGetValue(folder, out var known) || DateTime.UtcNow - known.ObservedUtc > TimeSpan.FromMinutes(1))
+                bool found = _remoteCapacity.TryGetValue(folder, out var known);
+                // Unknown free space (-1) never stops a file.
+                if (_capacityUnavailable) known = (-1, DateTime.UtcNow);
+                // A reading older than a minute is taken again; a failed one (-1) waits as long.
+                else if (!found || DateTime.UtcNow - known.ObservedUtc > TimeSpan.FromMinutes(1))
                 {
                     try
                     {
@@ -249,7 +254,9 @@ public partial class MainWindow
                             // The login's host key, once known, must match.
                             _capacitySsh.HostKeyReceived += (_, e) => e.CanTrust = hostKey.Length == 0 ||
                                 hostKey == e.HostKeyName + " SHA256:" + e.FingerPrintSHA256;
+                            _capacityUnavailable = true;
                             _capacitySsh.Connect();
+                            _capacityUnavailable = false;
                         }
                         using var cmd = SshReadCommand.Run(_capacitySsh, "df -P -B1 -- '" + folder.Replace("'", "'\\''") + "' | tail -n 1");
                         // Filesystem, size, used, available, capacity, mount point.
@@ -259,7 +266,7 @@ public partial class MainWindow
                     catch (Exception ex)
                     {
                         failure = ex;
-                        known = (-1, DateTime.MinValue);
+                        _remoteCapacity[folder] = known = (-1, DateTime.UtcNow);
                     }
                 }
                 if (TransferFailurePolicy.Insufficient(known.Bytes, growth)) return (false, failure);
@@ -279,6 +286,7 @@ public partial class MainWindow
             {
                 try { _capacitySsh?.Dispose(); } catch { }
                 _capacitySsh = null;
+                _capacityUnavailable = false;
                 _remoteCapacity.Clear();
             }
         });
@@ -311,7 +319,7 @@ public partial class MainWindow
         {
             if (!task.IsUpload && task.SizeHint is long size && TransferFailurePolicy.Insufficient(LocalFreeSpace(task.LocalPath),
                     TransferFailurePolicy.RequiredGrowth(size, File.Exists(task.LocalPath) ? new FileInfo(task.LocalPath).Length : 0)))
-                throw new TransferCapacityException(L.T("내 컴퓨터의 저장 공간이 부족합니다."), false);
+                throw new TransferCapacityException(L.T("로컬 공간 부족"), false);
 
             var status = task.IsUpload
                 ? await UploadStagedAsync(task, overwrite, progress, token)
@@ -417,7 +425,7 @@ public partial class MainWindow
         catch (OperationCanceledException)
         {
             scope.finished = true;
-            scope.window.Finish(false, true, L.T("작업을 취소했습니다. 이미 처리한 파일은 유지됩니다."));
+            scope.window.Finish(false, true, L.T("작업을 중지했습니다. 이미 처리한 항목은 되돌리지 않습니다."));
         }
         catch (Exception ex)
         {
@@ -688,7 +696,7 @@ public partial class MainWindow
         catch (Exception ex)
         {
             Log(L.F($"이름 변경 오류: {ex.Message}"));
-            UiDialogHelper.ShowNotice(this, L.T("이름 변경"), L.C(L.T("이름을 변경하지 못했습니다: "), ex.Message), isError: true);
+            UiDialogHelper.ShowNotice(this, L.T("이름 변경"), ex.Message, isError: true);
         }
         finally
         {
