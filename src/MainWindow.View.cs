@@ -133,7 +133,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            Log(L.F($"로그인 오류: {GetFtpExceptionDetails(ex)}"));
+            Log(L.F($"오류: {GetFtpExceptionDetails(ex)}"));
         }
         finally
         {
@@ -153,7 +153,7 @@ public partial class MainWindow
         var login = new ReloginWindow(_host, _user) { Owner = this };
         if (WindowPolicy.Prepare(login).ShowDialog() != true || login.ConnectedClient == null) return;
         try { await CompleteLoginAsync(_host, login.User, login.Pass, login.ConnectedClient, false); }
-        catch (Exception ex) { Log(L.F($"로그인 오류: {GetFtpExceptionDetails(ex)}")); }
+        catch (Exception ex) { Log(L.F($"오류: {GetFtpExceptionDetails(ex)}")); }
     }
 
     private bool LoginBlockedByTransfers()
@@ -711,7 +711,7 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
-                UiDialogHelper.ShowNotice(this, L.T("Windows 시작 시 실행"), ex.Message, isError: true);
+                UiDialogHelper.ShowNotice(this, L.T("오류"), ex.Message, isError: true);
             }
         }
         AppSettings.SaveConfig();
