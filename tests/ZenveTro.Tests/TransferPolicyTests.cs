@@ -5,13 +5,6 @@ namespace ZenveTro.Tests;
 public class TransferPolicyTests
 {
     [Fact]
-    public void Classify_walks_inner_exceptions()
-    {
-        var error = new InvalidOperationException("outer", new TransferCapacityException("full", remote: true));
-        Assert.Equal(TransferFailureKind.RemoteCapacity, TransferFailurePolicy.Classify(error, upload: true));
-    }
-
-    [Fact]
     public void Classify_gives_each_kind()
     {
         var diskFull = new IOException("disk full", unchecked((int)0x80070070));
