@@ -178,8 +178,11 @@ public partial class MainWindow
         finally { _ftpMutex.Release(); }
         if (previous != null) _ = Task.Run(() => { try { previous.Dispose(); } catch { } });
 
-        var config = AppSettings.Config;
-        if (config.AutoLogin) SaveLogin();
+        if (AppSettings.Config.AutoLogin)
+        {
+            SaveLogin();
+            AppSettings.SaveConfig();
+        }
         UpdateLoginInfo();
         if (!suppressLog) Log(L.F($"로그인 성공: {user}@{host}"));
 
