@@ -619,6 +619,9 @@ public partial class MainWindow : Window
             {
                 if (!committed)
                     await ExecuteFtpAsync(async () => { if (_ftpClient is not null && await _ftpClient.FileExists(FtpPathPolicy.Checked(stage))) await _ftpClient.DeleteFile(FtpPathPolicy.Checked(stage)); });
+                // After the commit the replaced original is no longer needed.
+                else if (overwrite)
+                    await ExecuteFtpAsync(async () => { if (await _ftpClient!.FileExists(FtpPathPolicy.Checked(backup))) await _ftpClient.DeleteFile(FtpPathPolicy.Checked(backup)); });
             }
             catch (Exception ex) { Log(L.F($"전송 임시 파일 정리 실패: {ex.Message}")); }
         }
