@@ -26,8 +26,8 @@ public sealed class RelayCommand(Action<object?> execute) : ICommand
     public void Execute(object? parameter) => execute(parameter);
 }
 
-/// <summary>바꿀 이름이 이미 있어 이름 변경을 하지 않았을 때.</summary>
-public sealed class RenameNameConflictException() : IOException(Localization.L.T("같은 이름의 항목이 이미 있습니다."));
+/// <summary>바꿀 이름이 이미 있어 이름 변경을 하지 않았을 때. IOException이 아니어야 FTP 재연결 재시도로 오인되지 않는다.</summary>
+public sealed class RenameNameConflictException() : Exception(Localization.L.T("같은 이름의 항목이 이미 있습니다."));
 
 /// <summary>일괄 작업의 한 단계. Active는 Item을 처리하기 직전, false는 처리한 직후.</summary>
 public sealed record BatchOperationStep<T>(T Item, int Total, int Processed, int Succeeded, int Failed, bool Active);
