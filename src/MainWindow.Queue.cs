@@ -232,7 +232,6 @@ public partial class MainWindow
     /// </summary>
     private async Task<bool> ReserveRemoteCapacityAsync(string folder, long growth)
     {
-        string host = _host, user = _user, pass = _pass, hostKey = _loginSshHostKey;
         var (room, error) = await Task.Run(() =>
         {
             lock (_remoteCapacity)
@@ -249,13 +248,9 @@ public partial class MainWindow
                         if (_capacitySsh is not { IsConnected: true })
                         {
                             _capacitySsh?.Dispose();
-                            _capacitySsh = new SshClient(host, 59122, user, pass);
-                            _capacitySsh.ConnectionInfo.Timeout = TimeSpan.FromSeconds(5);
-                            // The login's host key, once known, must match.
-                            _capacitySsh.HostKeyReceived += (_, e) => e.CanTrust = hostKey.Length == 0 ||
-                                hostKey == e.HostKeyName + " SHA256:" + e.FingerPrintSHA256;
                             _capacityUnavailable = true;
-                            _capacitySsh.Connect();
+                            // Off the UI thread, so waiting here blocks nothing; the login's host key must match.
+                            _capacitySsh = ConnectLoginSshAsync(CancellationToken.None).GetAwaiter().GetResult();
                             _capacityUnavailable = false;
                         }
                         using var cmd = SshReadCommand.Run(_capacitySsh, "df -P -B1 -- '" + folder.Replace("'", "'\\''") + "' | tail -n 1");
