@@ -658,7 +658,7 @@ public partial class MainWindow
     private void MenuSelectAll_Click(object sender, RoutedEventArgs e) => _lastActiveListView?.SelectAll();
     private async void MenuLocalUpload_Click(object sender, RoutedEventArgs e)
     {
-        if (lvLocal.SelectedItems.Count == 0 || string.IsNullOrEmpty(_currentRemotePath))
+        if (lvLocal.SelectedItems.Count == 0 || string.IsNullOrEmpty(_currentRemotePath) || !EnsureRemoteUploadAllowed())
         {
             return;
         }
