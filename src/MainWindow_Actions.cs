@@ -48,7 +48,8 @@ public partial class MainWindow
             var startPath = isLocal ? _currentLocalPath : (_currentRemotePath ?? "/");
             var dialog = new FolderSelectWindow(
                 isLocal,
-                async path => await GetRemoteListingAsync(path),
+                // The tree shows what the remote tree shows (a root login never sees /home/admin).
+                async path => FilterRemoteListing(path, await GetRemoteListingAsync(path)),
                 startPath,
                 RemoteRootPath
             )
