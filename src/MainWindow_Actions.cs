@@ -48,7 +48,8 @@ public partial class MainWindow
             var startPath = isLocal ? _currentLocalPath : (_currentRemotePath ?? "/");
             var dialog = new FolderSelectWindow(
                 isLocal,
-                async path => await GetRemoteListingAsync(path),
+                // The tree shows what the remote tree shows (a root login never sees /home/admin).
+                async path => FilterRemoteListing(path, await GetRemoteListingAsync(path)),
                 startPath,
                 RemoteRootPath
             )
@@ -658,7 +659,7 @@ public partial class MainWindow
     private void MenuSelectAll_Click(object sender, RoutedEventArgs e) => _lastActiveListView?.SelectAll();
     private async void MenuLocalUpload_Click(object sender, RoutedEventArgs e)
     {
-        if (lvLocal.SelectedItems.Count == 0 || string.IsNullOrEmpty(_currentRemotePath))
+        if (lvLocal.SelectedItems.Count == 0 || string.IsNullOrEmpty(_currentRemotePath) || !EnsureRemoteUploadAllowed())
         {
             return;
         }
