@@ -89,7 +89,10 @@ public partial class MainWindow
         if (_newFileSsh is not { IsConnected: true })
         {
             _newFileSsh?.Dispose();
-            _newFileSsh = await ConnectLoginSshAsync(token);
+            var connected = await ConnectLoginSshAsync(token);
+            // A new login or the close during the connect has let go of this check: its client is not kept.
+            if (token.IsCancellationRequested) { connected.Dispose(); throw new OperationCanceledException(token); }
+            _newFileSsh = connected;
         }
         var client = _newFileSsh;
         try
