@@ -139,13 +139,15 @@ public partial class MainWindow
 
     /// <summary>
     /// Every event is marked seen at once, so one of our own uploads stays hidden after its
-    /// suppression expires. The list keeps the newest first.
+    /// suppression expires. Paths under a dot name (another client's upload stage or backup, the
+    /// trash) are left out, as browsing hides them. The list keeps the newest first.
     /// </summary>
     private void MergeNewFileEvents(IEnumerable<NewFileEvent> parsed, List<NewFileEvent> actuallyNew)
     {
         foreach (var item in parsed)
         {
-            if (_dismissedNewFileEventKeys.Contains(item.EventKey) || !_seenNewFileEventKeys.Add(item.EventKey) || IsOwnUploadedEvent(item))
+            if (_dismissedNewFileEventKeys.Contains(item.EventKey) || !_seenNewFileEventKeys.Add(item.EventKey) || IsOwnUploadedEvent(item)
+                || HasHiddenRemotePathSegment(item.FtpPath))
             {
                 continue;
             }
@@ -211,9 +213,9 @@ public partial class MainWindow
         {
             Log(L.T("검색 결과가 많아 일부만 표시합니다."));
         }
-        // A root login does not see results outside its area, as in browsing.
+        // As in browsing, a root login does not see results outside its area, and dot names stay hidden.
         return (response.results ?? [])
-            .Where(x => TryGetAllowedRemotePath(x.path, out _))
+            .Where(x => TryGetAllowedRemotePath(x.path, out _) && !HasHiddenRemotePathSegment(x.path))
             .Select(x => new SearchItem { Name = x.name, FullPath = x.path, IsDirectory = x.is_dir })
             .ToList();
     }
