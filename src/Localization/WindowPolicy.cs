@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace ZenveTro.Localization;
 
@@ -59,7 +60,9 @@ public static class WindowPolicy
                 break;
             case TextBox:
                 break;
-            case TextBlock text:
+            // 바인딩된 글자는 파일 이름·경로 같은 자료라 그대로 둔다. 키를 담는 것은 TransferItem의 세 속성뿐이다.
+            case TextBlock text when BindingOperations.GetBinding(text, TextBlock.TextProperty) is not { } binding
+                || binding.Path?.Path is nameof(TransferItem.Status) or nameof(TransferItem.Direction) or nameof(TransferItem.SpeedStr):
                 Set(text, TextBlock.TextProperty, text.Text);
                 break;
             case HeaderedItemsControl { Header: string header } headered when headered is not TreeViewItem:
