@@ -264,7 +264,7 @@ namespace ZenveTro
                         ? L.K("파일") : _currentItem.FileName;
                     txtCurrentPath.Text = string.IsNullOrWhiteSpace(_currentItem.RemotePath)
                         ? _currentItem.LocalPath : _currentItem.RemotePath;
-                    txtCurrentStatus.Text = L.F($"{_currentItem.Direction} · {_currentItem.Status}");
+                    txtCurrentStatus.Text = L.F($"{L.Display(_currentItem.Direction)} · {L.Display(_currentItem.Status!)}");
                     txtCurrentProgress.Text = _currentItem.ProgressText;
                     txtCurrentSpeed.Text = _currentItem.SpeedStr ?? string.Empty;
                     pbCurrent.Value = Math.Clamp(_currentItem.Progress, 0, 100);
