@@ -726,6 +726,8 @@ public partial class MainWindow
         ZenveTro.Localization.WindowPolicy.Apply(this);
         // The normal remote menu is not attached to the list while the trash is shown.
         ZenveTro.Localization.WindowPolicy.Apply(remoteNormalContextMenu);
+        // Windows left open meanwhile (copy progress, preview) follow too.
+        foreach (Window owned in OwnedWindows) ZenveTro.Localization.WindowPolicy.Apply(owned);
         menuKoreanLanguage.IsChecked = !L.IsEnglish;
         menuEnglishLanguage.IsChecked = L.IsEnglish;
         txtLog.Text = string.Concat(_localizedLog.Select(x => $"[{x.Time:HH:mm:ss}] {L.Display(x.Message)}{Environment.NewLine}"));
@@ -734,6 +736,8 @@ public partial class MainWindow
         UpdateQuotaInfo();
         UpdatePaneStatus();
         UpdateNewFileButton();
+        // The drive box shows its items through a template the walk above does not reach.
+        LoadDriveList();
         // The tray menu is built with the language of the moment; it is made again when needed.
         if (_trayIcon is { Visible: false }) DisposeTrayIcon();
     }
