@@ -32,14 +32,14 @@ public class OnlineUpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task VerifyZipAsync_refuses_a_wrong_size_and_a_wrong_hash()
+    public async Task VerifyZipAsync_refuses_a_wrong_size()
     {
+        // A wrong hash is refused through DownloadAsync below.
         var zip = Path.Combine(dir, "package.zip");
         File.WriteAllBytes(zip, [1, 2, 3]);
         var hash = Convert.ToHexString(SHA256.HashData(new byte[] { 1, 2, 3 }));
         await ClientUpdateSecurity.VerifyZipAsync(zip, new ClientUpdateManifest { Size = 3, Sha256 = hash });
         await Assert.ThrowsAsync<InvalidDataException>(() => ClientUpdateSecurity.VerifyZipAsync(zip, new ClientUpdateManifest { Size = 4, Sha256 = hash }));
-        await Assert.ThrowsAsync<CryptographicException>(() => ClientUpdateSecurity.VerifyZipAsync(zip, new ClientUpdateManifest { Size = 3, Sha256 = new string('0', 64) }));
     }
 
     [Fact]
