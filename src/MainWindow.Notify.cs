@@ -60,27 +60,9 @@ public partial class MainWindow
     /// </summary>
     private async Task<SshClient> ConnectLoginSshAsync(CancellationToken token)
     {
-        var client = new SshClient(_host, 59122, _user, _pass);
-        client.ConnectionInfo.Timeout = TimeSpan.FromSeconds(5);
-        var refused = false;
-        client.HostKeyReceived += (_, e) =>
-        {
-            // Same text form as SshServerCopySession.HostKey.
-            var key = e.HostKeyName + " SHA256:" + e.FingerPrintSHA256;
-            if (_loginSshHostKey.Length == 0) _loginSshHostKey = key;
-            refused = !(e.CanTrust = _loginSshHostKey == key);
-        };
-        try
-        {
-            await client.ConnectAsync(token);
-            return client;
-        }
-        catch (Exception ex)
-        {
-            client.Dispose();
-            if (refused) throw new IOException(L.T("SSH 서버의 호스트 키가 로그인 때와 다릅니다. 연결을 거부했습니다."), ex);
-            throw;
-        }
+        var (client, key) = await RemoteCopy.SshServerCopySession.ConnectClientAsync(_host, _user, _pass, _loginSshHostKey, token, 59122);
+        if (_loginSshHostKey.Length == 0) _loginSshHostKey = key;
+        return client;
     }
 
     /// <summary>The client is kept between checks and opened again once it has dropped.</summary>

@@ -27,6 +27,13 @@ internal sealed class SshServerCopySession : IAsyncDisposable
     /// </summary>
     public static async Task<SshServerCopySession> ConnectAsync(string host, string user, string pass, string hostKey, CancellationToken ct, int port)
     {
+        var (client, seen) = await ConnectClientAsync(host, user, pass, hostKey, ct, port);
+        return new SshServerCopySession(client, seen);
+    }
+
+    /// <summary>The same checked connect for the window's other SSH reads; also gives the key seen.</summary>
+    internal static async Task<(SshClient Client, string HostKey)> ConnectClientAsync(string host, string user, string pass, string hostKey, CancellationToken ct, int port)
+    {
         var client = new SshClient(host, port, user, pass);
         client.ConnectionInfo.Timeout = TimeSpan.FromSeconds(5);
         var seen = "";
@@ -38,7 +45,7 @@ internal sealed class SshServerCopySession : IAsyncDisposable
         try
         {
             await client.ConnectAsync(ct);
-            return new SshServerCopySession(client, seen);
+            return (client, seen);
         }
         catch (SshConnectionException) when (!string.IsNullOrEmpty(hostKey) && seen.Length > 0 && seen != hostKey)
         {
