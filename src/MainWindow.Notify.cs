@@ -182,7 +182,7 @@ public partial class MainWindow
         using var client = await ConnectLoginSshAsync(CancellationToken.None);
         var text = await Task.Run(() =>
         {
-            using var cmd = SshReadCommand.Run(client, "index-search '" + keyword.Replace("'", "'\\''") + "'");
+            using var cmd = SshReadCommand.Run(client, "index-search " + RemoteCopy.SshServerCopySession.Quote(keyword));
             return cmd.Result.Length > 0 ? cmd.Result
                 : throw new InvalidOperationException(cmd.Error.Trim() is { Length: > 0 } error ? error : L.T("검색 중 오류가 발생했습니다."));
         });

@@ -253,7 +253,7 @@ public partial class MainWindow
                             _capacitySsh = ConnectLoginSshAsync(CancellationToken.None).GetAwaiter().GetResult();
                             _capacityUnavailable = false;
                         }
-                        using var cmd = SshReadCommand.Run(_capacitySsh, "df -P -B1 -- '" + folder.Replace("'", "'\\''") + "' | tail -n 1");
+                        using var cmd = SshReadCommand.Run(_capacitySsh, "df -P -B1 -- " + RemoteCopy.SshServerCopySession.Quote(folder) + " | tail -n 1");
                         // Filesystem, size, used, available, capacity, mount point.
                         known = (long.Parse(cmd.Result.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)[3]), DateTime.UtcNow);
                         _remoteCapacity[folder] = known;

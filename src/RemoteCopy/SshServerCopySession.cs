@@ -115,5 +115,5 @@ internal sealed class SshServerCopySession : IAsyncDisposable
     }
 
     // POSIX single quotes; a quote inside becomes '\''.
-    private static string Quote(string value) => "'" + value.Replace("'", "'\\''") + "'";
+    internal static string Quote(string value) => "'" + value.Replace("'", "'\\''") + "'";
 }
