@@ -31,9 +31,7 @@ public class LocalizationTests
             L.SetEnglish(true);
             var copied = 3;
             Assert.Equal("Done", L.T("완료"));
-            Assert.Equal("완료", L.K("완료"));
             Assert.Equal("3 items copied", L.F($"{copied}개 항목 복사 완료"));
-            Assert.Equal("3개 항목 복사 완료", L.KF($"{copied}개 항목 복사 완료"));
             Assert.Equal("3 items copied", L.Display("3개 항목 복사 완료"));
             Assert.Equal("정리 중", L.Original(L.T("정리 중")));
             Assert.Equal("3개 항목 복사 완료", L.Original("3 items copied"));

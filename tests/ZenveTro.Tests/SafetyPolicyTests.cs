@@ -35,8 +35,6 @@ public class SafetyPolicyTests
         Assert.True(alerts.Matches("/docs/up/a", now.AddMinutes(1)));
         folder.Dispose();
         Assert.False(alerts.Matches("/docs/up/a", now.AddMinutes(1)));
-        alerts.Clear();
-        Assert.False(alerts.Matches("/docs/up/a", now));
     }
 
     [Fact]

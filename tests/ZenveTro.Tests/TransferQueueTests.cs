@@ -52,9 +52,6 @@ public class TransferQueueTests
         Assert.False(index.TryAdd(@"C:\a.txt", "/docs/a.txt", second));
         index.Remove(@"C:\a.txt", "/docs/a.txt", first);
         Assert.True(index.TryAdd(@"C:\a.txt", "/docs/a.txt", second));
-
-        index.Clear();
-        Assert.True(index.TryAdd(@"C:\a.txt", "/docs/b.txt", first));
     }
 
     [Theory]

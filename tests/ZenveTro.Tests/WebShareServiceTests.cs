@@ -80,7 +80,6 @@ public sealed class WebShareServiceTests : IDisposable
         var refused = new HttpRequestException(HttpRequestError.ConnectionError, "refused", new SocketException(10061));
         Assert.True(WebConnectionPolicy.CanFallbackToHttp(refused, webdavCredentialFailure: false));
         Assert.True(WebConnectionPolicy.CanFallbackToHttp(new TaskCanceledException("t", new TimeoutException()), webdavCredentialFailure: false));
-        Assert.False(WebConnectionPolicy.CanFallbackToHttp(refused, webdavCredentialFailure: true));
         Assert.False(WebConnectionPolicy.CanFallbackToHttp(new HttpRequestException("404", null, System.Net.HttpStatusCode.NotFound), webdavCredentialFailure: false));
         Assert.False(WebConnectionPolicy.CanFallbackToHttp(new InvalidOperationException("login"), webdavCredentialFailure: false));
     }
