@@ -2,14 +2,14 @@
 """Stand-in for the storage server's web app (login + web-share API), written from
 src/WebShareService.cs's calls only. It replaces the server's web app for local runs and tests.
 
-  python3 stubs/webshare/webshare.py --port 0 --user NAME --password PASS [--host 127.0.0.1]
+  python3 stubs/webshare/webshare.py --port 0 --user NAME --password PASS
 
-Prints its address (http://HOST:PORT) on the first line; point WebShareService at that address.
+Prints its address (http://127.0.0.1:PORT) on the first line; point WebShareService at that address.
 Shares live in memory. A line "drop" on stdin ends every session (answered with "dropped").
 """
 import argparse, datetime, html, json, secrets, sys, threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import parse_qs, urlsplit
+from urllib.parse import parse_qs
 
 lock = threading.Lock()
 sessions = {}   # sid -> {"user": name or None, "csrf": token}
@@ -78,7 +78,6 @@ class Handler(BaseHTTPRequestHandler):
         form = parse_qs(self.rfile.read(int(self.headers.get("Content-Length", 0))).decode(),
                         keep_blank_values=True)
         field = lambda name: form.get(name, [""])[0]
-        query = parse_qs(urlsplit(self.path).query)
         with lock:
             sid, new = self.session()
             s = sessions[sid]
@@ -94,10 +93,10 @@ class Handler(BaseHTTPRequestHandler):
             if not s["user"] or not token_ok:
                 return self.send(403, json.dumps({"status": "error", "message": "Session expired."}),
                                  "application/json", new)
-            answer = self.api(field("action"), form, field, query, s["user"])
+            answer = self.api(field("action"), form, field, s["user"])
         self.send(200, json.dumps(answer), "application/json", new)
 
-    def api(self, action, form, field, query, user):
+    def api(self, action, form, field, user):
         today = datetime.date.today()
         error = lambda message: {"status": "error", "message": message}
         if action == "get_webshares":
@@ -112,12 +111,10 @@ class Handler(BaseHTTPRequestHandler):
             names = [n for n in form.get("items[]", []) if n]
             if not names:
                 return error("No items to share.")
-            folder = "/".join(query.get(k, [""])[0].strip("/") for k in ("share", "dir"))
             links = []
             for name in names:
                 token = secrets.token_urlsafe(12)
-                shares[token] = {"token": token, "name": name, "is_dir": False, "owner": user,
-                                 "path": "/".join(p for p in (folder, name) if p),
+                shares[token] = {"token": token, "name": name, "owner": user,
                                  "created_at": datetime.datetime.now().strftime("%Y-%m-%d %H:%M:%S"),
                                  "expires_date": expires, "url": f"{BASE}/s/{token}"}
                 links.append({k: shares[token][k] for k in ("name", "expires_date", "url")})
@@ -147,13 +144,12 @@ def read_commands():
 
 if __name__ == "__main__":
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
-    parser.add_argument("--host", default="127.0.0.1")
     parser.add_argument("--port", type=int, default=0)
     parser.add_argument("--user", required=True)
     parser.add_argument("--password", required=True)
     ARGS = parser.parse_args()
-    server = ThreadingHTTPServer((ARGS.host, ARGS.port), Handler)
-    BASE = f"http://{ARGS.host}:{server.server_address[1]}"
+    server = ThreadingHTTPServer(("127.0.0.1", ARGS.port), Handler)
+    BASE = f"http://127.0.0.1:{server.server_address[1]}"
     print(BASE, flush=True)
     threading.Thread(target=read_commands, daemon=True).start()
     server.serve_forever()
