@@ -266,7 +266,7 @@ namespace ZenveTro
             }, cancellationToken);
         }
 
-        public static StackPanel CreateTreeHeader(string name, ImageSource? icon)
+        public static StackPanel CreateTreeHeader(string name, ImageSource? icon, bool isLabel = false)
         {
             // The fixed 22 pixel height keeps rows with icons and rows with the drawn folder shape
             // aligned.
@@ -288,7 +288,12 @@ namespace ZenveTro
                     Data = System.Windows.Media.Geometry.Parse("M10,4H4C2.89,4 2.01,4.89 2.01,6L2,18C2,19.11 2.89,20 4,20H20C21.11,20 22,19.11 22,18V8C22,6.89 21.11,6 20,6H12L10,4Z")
                 });
             }
-            panel.Children.Add(new TextBlock { Text = name, VerticalAlignment = VerticalAlignment.Center, Foreground = System.Windows.Media.Brushes.Black, FontSize = 12 });
+            var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Foreground = System.Windows.Media.Brushes.Black, FontSize = 12 };
+            // A name from the disk or the server is data: it is bound, so WindowPolicy leaves it as
+            // it is. Only the labels the code makes follow the display language.
+            if (isLabel) text.Text = name;
+            else text.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding { Source = name });
+            panel.Children.Add(text);
             return panel;
         }
 
@@ -345,7 +350,7 @@ namespace ZenveTro
                           ?? ShellIconHelper.GetIcon(Environment.GetFolderPath(Environment.SpecialFolder.System), true);
             // "THIS_PC" is a marker tag, not a path; the loaders and selection handlers check for
             // it and skip it.
-            var rootItem = new TreeViewItem { Header = CreateTreeHeader(L.T("내 PC"), thisPcIcon), Tag = "THIS_PC", IsExpanded = true };
+            var rootItem = new TreeViewItem { Header = CreateTreeHeader(L.T("내 PC"), thisPcIcon, isLabel: true), Tag = "THIS_PC", IsExpanded = true };
 
             foreach (var quickFolder in new[]
             {
@@ -361,7 +366,7 @@ namespace ZenveTro
                 if (!string.IsNullOrEmpty(path) && Directory.Exists(path))
                 {
                     var icon = ShellIconHelper.GetIcon(path, true);
-                    var item = new TreeViewItem { Header = CreateTreeHeader(quickFolder.Name, icon), Tag = path };
+                    var item = new TreeViewItem { Header = CreateTreeHeader(quickFolder.Name, icon, isLabel: true), Tag = path };
                     item.Items.Add(CreateDummyItem());
                     item.Expanded += TvLocal_Expanded;
                     rootItem.Items.Add(item);
@@ -372,7 +377,7 @@ namespace ZenveTro
             foreach (var drive in drives)
             {
                 var label = string.IsNullOrWhiteSpace(drive.Label) ? L.F($"로컬 디스크 ({drive.Name.TrimEnd('\\')})") : drive.Label + " (" + drive.Name.TrimEnd('\\') + ")";
-                var item = new TreeViewItem { Header = CreateTreeHeader(label, drive.Icon), Tag = drive.Path };
+                var item = new TreeViewItem { Header = CreateTreeHeader(label, drive.Icon, isLabel: string.IsNullOrWhiteSpace(drive.Label)), Tag = drive.Path };
                 item.Items.Add(CreateDummyItem());
                 item.Expanded += TvLocal_Expanded;
                 rootItem.Items.Add(item);

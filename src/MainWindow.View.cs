@@ -487,7 +487,7 @@ public partial class MainWindow
         try
         {
             tvRemote.Items.Clear();
-            var root = new TreeViewItem { Header = CreateTreeHeader(L.T("원격 서버"), null), Tag = RemoteRootPath };
+            var root = new TreeViewItem { Header = CreateTreeHeader(L.T("원격 서버"), null, isLabel: true), Tag = RemoteRootPath };
             root.Items.Add(CreateDummyItem());
             root.Expanded += TvRemote_Expanded;
             tvRemote.Items.Add(root);
@@ -534,7 +534,7 @@ public partial class MainWindow
         {
             if (node == null)
             {
-                node = new TreeViewItem { Header = CreateTreeHeader(L.T("공유 폴더"), null), Tag = RemoteShareVirtualTag, IsExpanded = true };
+                node = new TreeViewItem { Header = CreateTreeHeader(L.T("공유 폴더"), null, isLabel: true), Tag = RemoteShareVirtualTag, IsExpanded = true };
                 tvRemote.Items.Add(node);
             }
             node.Items.Clear();
