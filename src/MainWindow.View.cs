@@ -22,6 +22,7 @@ public partial class MainWindow
     private bool _ftpConnectionReady;
     private bool _allowRealClose;
     private bool _isInternalSelection;
+    private bool _drivePickedInDropDown;
     private bool _isOperationInProgress;
     private bool _loginInProgress;
     private ListView? _lastActiveListView;
@@ -356,11 +357,18 @@ public partial class MainWindow
     /// </summary>
     private void CbDrives_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (_isInternalSelection || cbDrives.IsDropDownOpen) return;
-        OpenSelectedDrive();
+        if (_isInternalSelection) return;
+        if (cbDrives.IsDropDownOpen) _drivePickedInDropDown = true;
+        else OpenSelectedDrive();
     }
 
-    private void CbDrives_DropDownClosed(object? sender, EventArgs e) => OpenSelectedDrive();
+    /// <summary>Closing the drop-down without a choice (click outside, Esc) leaves the current folder.</summary>
+    private void CbDrives_DropDownClosed(object? sender, EventArgs e)
+    {
+        if (!_drivePickedInDropDown) return;
+        _drivePickedInDropDown = false;
+        OpenSelectedDrive();
+    }
 
     private void OpenSelectedDrive()
     {
