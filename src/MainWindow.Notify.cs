@@ -25,10 +25,17 @@ public partial class MainWindow
 
     #region 신규파일 알림
     /// <summary>Checks right after login, then once a minute.</summary>
-    private void StartNewFileChecks()
+    private void StartNewFileChecks(bool otherAccount)
     {
-        // A new login drops the previous account's client and timer.
+        // A new login drops the previous account's client and timer; another server or account
+        // also its events, which "go to" would not find there.
         DisposeNewFileSsh();
+        if (otherAccount)
+        {
+            _newFileEvents.Clear();
+            _seenNewFileEventKeys.Clear();
+            UpdateNewFileButton();
+        }
         _dismissedNewFileEventKeys.UnionWith(AppSettings.Config.DismissedNewFileEvents);
         var token = (_newFileCts = new CancellationTokenSource()).Token;
         _newFileTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };

@@ -167,6 +167,7 @@ public partial class MainWindow
     private async Task CompleteLoginAsync(string host, string user, string pass, AsyncFtpClient client, bool suppressLog)
     {
         AsyncFtpClient? previous;
+        var otherAccount = (host, user) != (_host, _user);
         await _ftpMutex.WaitAsync();
         try
         {
@@ -192,7 +193,7 @@ public partial class MainWindow
         catch (Exception ex) { Log(L.F($"공유 폴더 목록 오류: {GetFtpExceptionDetails(ex)}")); }
         await LoadRemoteDirectory(RemoteRootPath);
         await CheckUserQuotaAsync();
-        StartNewFileChecks();
+        StartNewFileChecks(otherAccount);
     }
 
     private void SaveLogin()
