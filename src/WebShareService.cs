@@ -19,6 +19,9 @@ namespace ZenveTro
         public bool IsUsingHttp => string.Equals(_webhardUri.Scheme, Uri.UriSchemeHttp,
             StringComparison.OrdinalIgnoreCase);
 
+        /// <summary>Asked before login data would go over plain HTTP; anything but yes keeps the HTTPS failure.</summary>
+        public Func<bool>? ConfirmHttpFallback { get; set; }
+
         public string ConnectionModeText => IsUsingHttp
             ? Localization.L.T("HTTP 연결")
             : Localization.L.T("HTTPS 연결");
@@ -95,6 +98,7 @@ namespace ZenveTro
             }
             catch (Exception ex) when (CanFallbackToHttp() && IsTransportFailure(ex))
             {
+                if (ConfirmHttpFallback?.Invoke() != true) throw;
                 SwitchToHttpFallback();
                 await EnsureAuthenticatedCoreAsync();
             }
@@ -181,6 +185,7 @@ namespace ZenveTro
               }
               catch (Exception ex) when (CanFallbackToHttp() && IsTransportFailure(ex))
               {
+                if (ConfirmHttpFallback?.Invoke() != true) throw;
                 SwitchToHttpFallback();
                 sessionRetried = false;
               }

@@ -40,6 +40,9 @@ namespace ZenveTro
 
             DialogTitleBar.HideSystemButtons(this);
             _service = service;
+            // Login data goes over plain HTTP only once the user has agreed here.
+            _service.ConfirmHttpFallback = () => UiDialogHelper.ShowConfirmation(this, L.T("웹공유 관리"),
+                L.T("HTTPS로 연결할 수 없습니다. 로그인 정보와 웹공유 통신을 암호화하지 않고 HTTP로 연결할까요?"), L.T("HTTP 연결"), L.T("취소"));
             // A null list is treated as no selection, so later code can read Count without a null
             // check.
             _selectedNames = selectedNames ?? Array.Empty<string>();

@@ -72,6 +72,17 @@ public sealed class WebShareServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task A_failed_https_connection_goes_to_http_only_when_the_user_agrees()
+    {
+        // The stand-in speaks plain HTTP, so the TLS handshake fails at transport level.
+        using var service = new WebShareService(_host.Replace("http://", "https://"), "alice", "pw1");
+        var asked = 0;
+        service.ConfirmHttpFallback = () => { asked++; return false; };
+        await Assert.ThrowsAsync<HttpRequestException>(() => service.GetSharesAsync());
+        Assert.Equal((1, false), (asked, service.IsUsingHttp));
+    }
+
+    [Fact]
     public void Only_transport_failures_fall_back_to_http()
     {
         Assert.Equal(new Uri("https://nas.example/"), WebConnectionPolicy.BuildWebhardUri(" nas.example "));
