@@ -147,16 +147,13 @@ namespace ZenveTro
 
             try
             {
+                // The SSH login uses the same credentials as the storage login but a fixed port,
+                // and the host key recorded for this login must match before the password goes.
+                // The 5-second timeout keeps an unreachable server from stalling the share manager
+                // for long. The command blocks, so it runs on a worker thread.
+                using var client = await ConnectLoginSshAsync(CancellationToken.None);
                 string address = await Task.Run(() =>
                 {
-                    // The SSH login uses the same credentials as the storage login but a fixed
-                    // port. The 5-second timeout keeps an unreachable server from stalling the
-                    // share manager for long. The whole block runs on a worker thread because
-                    // Connect and the command block.
-                    using var client = new SshClient(_host, 59122, _user, _pass);
-                    client.ConnectionInfo.Timeout = TimeSpan.FromSeconds(5);
-                    client.Connect();
-
                     if (!client.IsConnected)
                     {
                         return string.Empty;
