@@ -249,7 +249,8 @@ internal static class LocalFileCopy
                     // that appeared since then makes the move fail rather than be silently
                     // replaced.
                     File.Move(stage, entry.Destination, exists);
-                    if (move) File.Delete(entry.Source);
+                    // A read-only source would refuse the delete after its copy is in place.
+                    if (move) { File.SetAttributes(entry.Source, File.GetAttributes(entry.Source) & ~FileAttributes.ReadOnly); File.Delete(entry.Source); }
                     bytes += copied;
                     done++;
                     Report(entry, L.T("완료"), 0);
