@@ -79,7 +79,8 @@ public partial class MainWindow
             {
                 bool overwriteAll = false;
                 bool skipAll = false;
-                foreach (FileItem item in sourceListView.SelectedItems)
+                // The selection is copied first: it can change while the server calls are awaited.
+                foreach (FileItem item in sourceListView.SelectedItems.Cast<FileItem>().ToList())
                 {
                     if (item.Name == "..")
                     {
@@ -423,8 +424,8 @@ public partial class MainWindow
                 UiDialogHelper.ShowNotice(this, L.T("휴지통"), L.T("휴지통에서는 상단의 '영구삭제' 버튼을 사용하세요."));
                 return;
             }
-            // Delete checks the busy flags without claiming them for the remote path; only the
-            // local recycle bin path sets them.
+            // Delete checks the busy flags and claims them for both the recycle bin and the
+            // remote trash.
             if (_isOperationInProgress || _localFileOperationInProgress)
             {
                 return;
@@ -472,7 +473,9 @@ public partial class MainWindow
             {
                 return;
             }
-            foreach (FileItem item in _lastActiveListView.SelectedItems)
+            // The selection is copied first: it can change while the trash moves are awaited.
+            _isOperationInProgress = true;
+            foreach (FileItem item in _lastActiveListView.SelectedItems.Cast<FileItem>().ToList())
             {
                 if (item.Name == "..")
                 {
@@ -487,6 +490,7 @@ public partial class MainWindow
                     Log(L.F($"삭제 오류: {ex.Message}"));
                 }
             }
+            _isOperationInProgress = false;
             MenuRefresh_Click(null, null);
         }
         catch (Exception ex)
