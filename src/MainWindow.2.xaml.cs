@@ -177,8 +177,9 @@ namespace ZenveTro
                     .ThenBy(x => x.Name, StringComparer.Ordinal)
                     .ToArray(), cancellation.Token);
                 // The node may have been detached while the listing was read, for example by a
-                // whole-tree rebuild; filling a detached node would be wasted work.
-                if (!IsAttachedRemoteTreeNode(node)) return;
+                // whole-tree rebuild; filling a detached node would be wasted work. A load that a
+                // newer one has cancelled leaves the node to it.
+                if (!IsAttachedRemoteTreeNode(node) || cancellation.IsCancellationRequested) return;
                 // Clearing the children can move selection inside the tree, so navigation handlers
                 // are told to ignore the selection changes this causes.
                 _remoteTreeNavigationSuppression++;
@@ -186,7 +187,7 @@ namespace ZenveTro
                 finally { _remoteTreeNavigationSuppression--; }
                 for (var i = 0; i < folders.Length; i++)
                 {
-                    if (!IsAttachedRemoteTreeNode(node)) return;
+                    if (!IsAttachedRemoteTreeNode(node) || cancellation.IsCancellationRequested) return;
                     var folder = folders[i];
                     var child = new TreeViewItem { Header = CreateTreeHeader(folder.Name, null), Tag = GetRemoteItemPath(path, folder) };
                     child.Items.Add(CreateDummyItem()); child.Expanded += TvRemote_Expanded; node.Items.Add(child);
@@ -197,7 +198,7 @@ namespace ZenveTro
             }
             catch (Exception ex)
             {
-                if (!IsAttachedRemoteTreeNode(node)) return;
+                if (!IsAttachedRemoteTreeNode(node) || cancellation.IsCancellationRequested) return;
                 // On failure a node left empty gets its placeholder back and is collapsed, so the
                 // user can expand it again to retry.
                 if (IsDummyItem(node) || node.Items.Count == 0)
@@ -448,7 +449,17 @@ namespace ZenveTro
                 // again to go further down.
                 SyncLocalTreeSelection(_currentLocalPath);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // A failed listing (a drive not ready, no access) gives the still-current node its
+                // placeholder back, collapsed, so expanding it again retries.
+                if (_localTreeLoads.TryGetValue(item, out var latest) && latest == version && item.Items.Count == 0)
+                {
+                    item.Items.Add(CreateDummyItem());
+                    item.IsExpanded = false;
+                }
+                Log(L.F($"로컬 트리 로드 오류: {ex.Message}"));
+            }
             finally
             {
                 if (_localTreeLoads.TryGetValue(item, out var current) && current == version)
