@@ -28,11 +28,12 @@ public partial class ReloginWindow : Window
 
         btnLogin.IsEnabled = false;
         txtStatus.Text = L.T("재연결 중...");
+        AsyncFtpClient? client = null;
         try
         {
-            // The client is kept only on success; on failure or exception it is not handed back,
-            // and the button is re-enabled for another try.
-            var client = new AsyncFtpClient(_host, user, pass);
+            // The client is kept only on success; on failure or exception it is disposed, and the
+            // button is re-enabled for another try.
+            client = new AsyncFtpClient(_host, user, pass);
             FtpClientSettings.Apply(client);
             // A host without a colon gets the default FTP port 21.
             if (!_host.Contains(':')) client.Port = 21;
@@ -40,8 +41,8 @@ public partial class ReloginWindow : Window
             // ConnectedClient is set before DialogResult so the caller sees it once ShowDialog
             // returns true.
             if (client.IsConnected) { ConnectedClient = client; DialogResult = true; Close(); }
-            else { txtStatus.Text = L.T("연결 실패"); btnLogin.IsEnabled = true; }
+            else { client.Dispose(); txtStatus.Text = L.T("연결 실패"); btnLogin.IsEnabled = true; }
         }
-        catch (System.Exception ex) { txtStatus.Text = L.F($"오류: {ex.Message}"); btnLogin.IsEnabled = true; }
+        catch (System.Exception ex) { client?.Dispose(); txtStatus.Text = L.F($"오류: {ex.Message}"); btnLogin.IsEnabled = true; }
     }
 }
