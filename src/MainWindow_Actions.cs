@@ -92,12 +92,14 @@ public partial class MainWindow
                         // trailing slash does not produce a double slash.
                         string dest = targetDir.TrimEnd('/') + "/" + item.Name;
                         // Moving an item into the folder it already lives in is skipped, since the
-                        // rename would target itself. Normalized paths are compared ordinally, so
-                        // differences in letter case are not treated as equal.
+                        // rename would target itself; so is a move onto a folder that holds it, whose
+                        // overwrite would delete the item too. Normalized paths are compared
+                        // ordinally, so differences in letter case are not treated as equal.
                         if (string.Equals(
                             NormalizeRemotePath(item.FullPath),
                             NormalizeRemotePath(dest),
-                            StringComparison.Ordinal))
+                            StringComparison.Ordinal)
+                            || NormalizeRemotePath(item.FullPath).StartsWith(NormalizeRemotePath(dest) + "/", StringComparison.Ordinal))
                         {
                             continue;
                         }
@@ -288,12 +290,14 @@ public partial class MainWindow
                     if (!_isClipboardLocal && !pasteToLocal)
                     {
                         string dest = targetRemoteDirectory.TrimEnd('/') + "/" + item.Name;
-                        // Pasting a cut item into its own folder would rename it onto itself.
+                        // Pasting a cut item into its own folder would rename it onto itself, and
+                        // onto a folder that holds it the overwrite would delete it too.
                         // Pasting a copy there is not skipped by this check.
-                        if (_isClipboardCut && string.Equals(
+                        if (_isClipboardCut && (string.Equals(
                             NormalizeRemotePath(item.FullPath),
                             NormalizeRemotePath(dest),
-                            StringComparison.Ordinal))
+                            StringComparison.Ordinal)
+                            || NormalizeRemotePath(item.FullPath).StartsWith(NormalizeRemotePath(dest) + "/", StringComparison.Ordinal)))
                         {
                             continue;
                         }
