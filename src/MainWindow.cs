@@ -568,9 +568,9 @@ public partial class MainWindow : Window
                 FtpTransferOutcome.RequireNonFailure(status);
             }, token, task.QItem.FileName);
 
-            // A Skipped upload returns without committing. The finally block then deletes the
-            // stage, because committed is still false.
-            if (status == FtpStatus.Skipped) return status;
+            // The stage name is new, so Skipped only comes from the retry after a dropped
+            // connection finding the stage already complete; it is committed like a finished one.
+            if (status == FtpStatus.Skipped) status = FtpStatus.Success;
             token.ThrowIfCancellationRequested();
             await ExecuteFtpAsync(async () =>
             {
@@ -605,6 +605,9 @@ public partial class MainWindow : Window
                 }
                 else
                 {
+                    // A file that appeared there after the check is not replaced unasked.
+                    if (await _ftpClient!.FileExists(FtpPathPolicy.Checked(task.RemotePath)))
+                        throw new IOException("Destination appeared after overwrite confirmation.");
                     await _ftpClient!.Rename(FtpPathPolicy.Checked(stage), FtpPathPolicy.Checked(task.RemotePath));
                 }
             });
@@ -655,7 +658,8 @@ public partial class MainWindow : Window
                 }
                 FtpTransferOutcome.RequireNonFailure(status);
             }, token, task.QItem.FileName);
-            if (status == FtpStatus.Skipped) return status;
+            // As with uploads, Skipped means the retry found the stage already complete.
+            if (status == FtpStatus.Skipped) status = FtpStatus.Success;
             token.ThrowIfCancellationRequested();
             // The local commit runs off the UI thread. The stage is downloaded into the target's
             // own folder so the commit happens within a single directory.
