@@ -607,7 +607,7 @@ public partial class MainWindow : Window
                 {
                     // A file that appeared there after the check is not replaced unasked.
                     if (await _ftpClient!.FileExists(FtpPathPolicy.Checked(task.RemotePath)))
-                        throw new IOException("Destination appeared after overwrite confirmation.");
+                        throw new InvalidOperationException("Destination appeared after overwrite confirmation.");
                     await _ftpClient!.Rename(FtpPathPolicy.Checked(stage), FtpPathPolicy.Checked(task.RemotePath));
                 }
             });
