@@ -95,11 +95,9 @@ public partial class MainWindow
                         // rename would target itself; so is a move onto a folder that holds it, whose
                         // overwrite would delete the item too. Normalized paths are compared
                         // ordinally, so differences in letter case are not treated as equal.
-                        if (string.Equals(
-                            NormalizeRemotePath(item.FullPath),
-                            NormalizeRemotePath(dest),
-                            StringComparison.Ordinal)
-                            || NormalizeRemotePath(item.FullPath).StartsWith(NormalizeRemotePath(dest) + "/", StringComparison.Ordinal))
+                        if ((NormalizeRemotePath(item.FullPath) + "/").StartsWith(
+                            NormalizeRemotePath(dest) + "/",
+                            StringComparison.Ordinal))
                         {
                             continue;
                         }
@@ -293,11 +291,9 @@ public partial class MainWindow
                         // Pasting a cut item into its own folder would rename it onto itself, and
                         // onto a folder that holds it the overwrite would delete it too.
                         // Pasting a copy there is not skipped by this check.
-                        if (_isClipboardCut && (string.Equals(
-                            NormalizeRemotePath(item.FullPath),
-                            NormalizeRemotePath(dest),
-                            StringComparison.Ordinal)
-                            || NormalizeRemotePath(item.FullPath).StartsWith(NormalizeRemotePath(dest) + "/", StringComparison.Ordinal)))
+                        if (_isClipboardCut && (NormalizeRemotePath(item.FullPath) + "/").StartsWith(
+                            NormalizeRemotePath(dest) + "/",
+                            StringComparison.Ordinal))
                         {
                             continue;
                         }
