@@ -316,15 +316,9 @@ public partial class MainWindow
                     TransferFailurePolicy.RequiredGrowth(size, File.Exists(task.LocalPath) ? new FileInfo(task.LocalPath).Length : 0)))
                 throw new TransferCapacityException(L.T("로컬 공간 부족"), false);
 
-            var status = task.IsUpload
+            _ = task.IsUpload
                 ? await UploadStagedAsync(task, overwrite, progress, token)
                 : await DownloadStagedAsync(task, overwrite, progress, token);
-            if (status == FtpStatus.Skipped)
-            {
-                item.Status = L.K("건너뜀");
-                item.SpeedStr = "";
-                return;
-            }
             if (task.IsUpload)
             {
                 RegisterOwnUploadedEvent(task.RemotePath, false);
