@@ -15,7 +15,7 @@ namespace ZenveTro;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class cz
+    private sealed class RemoteRenameScope
     {
         public string renameHost;
 
@@ -29,26 +29,26 @@ public partial class MainWindow : Window
 
         public string newPath;
 
-        public agf agf;
+        public NewNameScope nameScope;
 
         internal async Task RenameAsync()
         {
             // The rename was prepared against a particular host, user and password; if any of
             // these has changed since, the parent listing and paths may belong to another server,
             // so the rename is refused.
-            if (renameHost != agf.aga._host || renameUser != agf.aga._user || renamePassword != agf.aga._pass)
+            if (renameHost != nameScope.owner._host || renameUser != nameScope.owner._user || renamePassword != nameScope.owner._pass)
             {
                 throw new InvalidOperationException(L.T("서버 연결이 변경되었습니다. 파일을 다시 선택해 주세요."));
             }
 
-            AsyncFtpClient asyncFtpClient = agf.aga._ftpClient ?? throw new InvalidOperationException(L.T("FTP 연결이 없습니다."));
+            AsyncFtpClient asyncFtpClient = nameScope.owner._ftpClient ?? throw new InvalidOperationException(L.T("FTP 연결이 없습니다."));
             FtpListItem[] source = await asyncFtpClient.GetListing(FtpPathPolicy.Checked(MainWindow.NormalizeRemotePath(parent)));
             Func<FtpListItem, bool> predicate;
-            // The name-matching predicate is built once and cached in agc, so later calls reuse
-            // the same delegate.
-            if ((predicate = agf.agc) == null)
+            // The name-matching predicate is built once and cached in matchesNewName, so later calls
+            // reuse the same delegate.
+            if ((predicate = nameScope.matchesNewName) == null)
             {
-                predicate = (agf.agc = ((FtpListItem entry) => string.Equals(entry.Name, agf.newName, StringComparison.Ordinal)));
+                predicate = (nameScope.matchesNewName = ((FtpListItem entry) => string.Equals(entry.Name, nameScope.newName, StringComparison.Ordinal)));
             }
 
             // The name is checked three ways before renaming: an exact ordinal match in the parent
@@ -56,9 +56,9 @@ public partial class MainWindow : Window
             // RenameNameConflictException instead of letting the rename replace an existing entry.
             if (!source.Any(predicate))
             {
-                if (!(await asyncFtpClient.FileExists(FtpPathPolicy.Checked(newPath))))
+                if (!await asyncFtpClient.FileExists(FtpPathPolicy.Checked(newPath)))
                 {
-                    if (!(await asyncFtpClient.DirectoryExists(FtpPathPolicy.Checked(newPath))))
+                    if (!await asyncFtpClient.DirectoryExists(FtpPathPolicy.Checked(newPath)))
                     {
                         await asyncFtpClient.Rename(FtpPathPolicy.Checked(oldPath), FtpPathPolicy.Checked(newPath));
                         return;
@@ -70,11 +70,11 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed class agf
+    private sealed class NewNameScope
     {
-        public MainWindow aga;
+        public MainWindow owner;
 
-        public Func<FtpListItem, bool>? agc;
+        public Func<FtpListItem, bool>? matchesNewName;
 
         public string newName;
     }
@@ -144,14 +144,11 @@ public partial class MainWindow : Window
         /// </summary>
         internal bool WasRemoved(FileItem item)
         {
-            string text;
             if (selected.AsSpan().Contains(item.FullPath))
             {
-                string fullPath = item.FullPath;
-                if (!File.Exists(fullPath))
+                if (!File.Exists(item.FullPath))
                 {
-                    text = item.FullPath;
-                    return !Directory.Exists(text);
+                    return !Directory.Exists(item.FullPath);
                 }
             }
             return false;

@@ -621,7 +621,7 @@ public partial class MainWindow
 
     /// <summary>
     /// Renames in the item's own folder. An existing name is refused on both sides; the remote
-    /// rename checks it again on the server (cz.RenameAsync).
+    /// rename checks it again on the server (RemoteRenameScope.RenameAsync).
     /// </summary>
     private async Task SafeCommitRename(FileItem item, string newName, bool isLocal)
     {
@@ -659,7 +659,7 @@ public partial class MainWindow
             }
 
             string remoteParent = GetRemoteParentDirectory(item.FullPath);
-            var rename = new cz
+            var rename = new RemoteRenameScope
             {
                 renameHost = _host,
                 renameUser = _user,
@@ -667,7 +667,7 @@ public partial class MainWindow
                 parent = remoteParent,
                 oldPath = item.FullPath,
                 newPath = remoteParent.TrimEnd('/') + "/" + newName,
-                agf = new agf { aga = this, newName = newName }
+                nameScope = new NewNameScope { owner = this, newName = newName }
             };
             using (_ownFileOperations.Begin(rename.newPath, item.IsDirectory))
             {
