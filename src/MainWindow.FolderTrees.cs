@@ -160,8 +160,8 @@ namespace ZenveTro
             if (!TryGetAllowedRemotePath(path, out path))
                 return;
             // The batch version is captured before any await so a listing started under an earlier
-            // transfer session is abandoned rather than applied to the new connection state.
-            var session = Volatile.Read(ref _transferBatchVersion);
+            // transfer batch is abandoned rather than applied to the new connection state.
+            var batchVersion = Volatile.Read(ref _transferBatchVersion);
             // Only one load per node runs at a time: a newer expand or refresh cancels the earlier
             // request for the same node.
             if (_remoteTreeLoads.TryGetValue(node, out var previous)) previous.Cancel();
@@ -170,7 +170,7 @@ namespace ZenveTro
             {
                 _remoteTreeLoads[node] = cancellation;
                 node.Cursor = Cursors.AppStarting;
-                var listing = await ReadRemoteTreeListingAsync(path, session, cancellation.Token);
+                var listing = await ReadRemoteTreeListingAsync(path, batchVersion, cancellation.Token);
                 var folders = await Task.Run(() => listing
                     .Where(x => x.Type == FtpObjectType.Directory)
                     .OrderBy(x => x.Name, FolderTreeNameComparer)
@@ -229,7 +229,7 @@ namespace ZenveTro
             return ReferenceEquals(parent, tvRemote);
         }
 
-        private Task<FtpListItem[]> ReadRemoteTreeListingAsync(string path, long session, CancellationToken cancellationToken)
+        private Task<FtpListItem[]> ReadRemoteTreeListingAsync(string path, long batchVersion, CancellationToken cancellationToken)
         {
             return Task.Run(async () =>
             {
@@ -245,7 +245,7 @@ namespace ZenveTro
                     token.ThrowIfCancellationRequested();
                     // Re-checked after taking the mutex, because a transfer batch may have started
                     // while this read was waiting.
-                    if (session != Volatile.Read(ref _transferBatchVersion))
+                    if (batchVersion != Volatile.Read(ref _transferBatchVersion))
                         throw new OperationCanceledException();
                     // From here on the shared connection may be left half-used, so any failure
                     // past this point drops it and the next caller reconnects.
@@ -533,21 +533,21 @@ namespace ZenveTro
             if (e.ChangedButton == MouseButton.Right) _renameTimer.Stop();
             if (e.OriginalSource is DependencyObject d)
             {
-                var isTextBox = GetAncestorOfType<TextBox>(d);
-                var isMenu = GetAncestorOfType<System.Windows.Controls.Menu>(d);
-                var isContextMenu = GetAncestorOfType<ContextMenu>(d);
-                var isComboBox = GetAncestorOfType<ComboBox>(d);
-                var isComboBoxItem = GetAncestorOfType<ComboBoxItem>(d);
+                var textBox = GetAncestorOfType<TextBox>(d);
+                var menu = GetAncestorOfType<System.Windows.Controls.Menu>(d);
+                var contextMenu = GetAncestorOfType<ContextMenu>(d);
+                var comboBox = GetAncestorOfType<ComboBox>(d);
+                var comboBoxItem = GetAncestorOfType<ComboBoxItem>(d);
 
                 // A click anywhere outside a text box ends any rename or inline edit in progress.
-                if (isTextBox == null)
+                if (textBox == null)
                 {
                     ClearAllEditingState(null);
                 }
 
                 // Menus, combo boxes and text boxes keep the current pane. Clicks on a list, or on
                 // a tree that maps to a list, make that list the active pane.
-                if (isTextBox == null && isMenu == null && isContextMenu == null && isComboBox == null && isComboBoxItem == null)
+                if (textBox == null && menu == null && contextMenu == null && comboBox == null && comboBoxItem == null)
                 {
                     var clickedList = GetAncestorOfType<ListView>(d);
                     if (clickedList != null)

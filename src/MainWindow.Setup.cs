@@ -33,7 +33,7 @@ namespace ZenveTro
                    _localFileOperationInProgress ||
                    _isOperationInProgress ||
                    HasActiveTransfers() ||
-                   Volatile.Read(in _activeTransferQueueBuilders) > 0 ||
+                   Volatile.Read(ref _activeTransferQueueBuilders) > 0 ||
                    _isProcessingQueue;
         }
 
@@ -87,7 +87,7 @@ namespace ZenveTro
             // with an ordinal comparison. The local flag only records whether the local list had a
             // selection; no local names are passed.
             bool localSelection = includeCurrentSelection && ReferenceEquals(_lastActiveListView, lvLocal) && lvLocal.SelectedItems.Count > 0;
-            var selectedNames = Array.Empty<string>() as IReadOnlyList<string>;
+            IReadOnlyList<string> selectedNames = Array.Empty<string>();
             string? shareName = null;
             string? directory = null;
             if (includeCurrentSelection && !IsRemoteTrashMode && ReferenceEquals(_lastActiveListView, lvRemote) && lvRemote.SelectedItems.Count > 0)
@@ -235,10 +235,10 @@ namespace ZenveTro
                 return uri.Host;
             }
 
-            if (Uri.TryCreate("https://" + text, UriKind.Absolute, out Uri? uri2) &&
-                !string.IsNullOrWhiteSpace(uri2.Host))
+            if (Uri.TryCreate("https://" + text, UriKind.Absolute, out Uri? httpsUri) &&
+                !string.IsNullOrWhiteSpace(httpsUri.Host))
             {
-                return uri2.Host;
+                return httpsUri.Host;
             }
 
             return text.Trim('/', '\\');
@@ -348,8 +348,9 @@ namespace ZenveTro
         // Transfer Queue
         public ObservableCollection<TransferItem> TransferQueue { get; set; } = new ObservableCollection<TransferItem>();
 
-        // [v25] Queue System
-        private readonly Queue<TransferTaskInfo> _transferTaskQueue = new();        // Clipboard for Copy/Cut/Paste
+        // Queue System
+        private readonly Queue<TransferTaskInfo> _transferTaskQueue = new();
+        // Clipboard for Copy/Cut/Paste
         private readonly List<FileItem> _clipboardItems = new();
         private bool _isClipboardLocal = true; // Source location (true=Local, false=Remote)
         private string _clipboardSourceDir = "";
@@ -464,10 +465,7 @@ namespace ZenveTro
         #region Helper Methods
         private static TreeViewItem CreateDummyItem()
         {
-            var item = new TreeViewItem();
-            item.Header = "Loading...";
-            item.Tag = "DUMMY";
-            return item;
+            return new TreeViewItem { Header = "Loading...", Tag = "DUMMY" };
         }
 
         /// <summary>
@@ -488,13 +486,12 @@ namespace ZenveTro
         {
             var settings = AppSettings.Config;
             
-            bool autoClose = settings.AutoCloseTransferWindow; // [v15] Read from settings
-            menuAutoCloseTransfer.IsChecked = autoClose;
+            menuAutoCloseTransfer.IsChecked = settings.AutoCloseTransferWindow;
             
-            // 2. Auto Login (IP/ID/PW save): User Setting
+            // Auto Login (IP/ID/PW save): User Setting
             menuAutoLogin.IsChecked = settings.AutoLogin;
             
-            // [v32] UI.Layout Settings
+            // UI Layout Settings
             menuToggleLog.IsChecked = settings.ShowMessageLog;
             menuToggleStatus.IsChecked = settings.ShowStatus;
             menuNewFileNotification.IsChecked = settings.NewFileNotificationEnabled;
