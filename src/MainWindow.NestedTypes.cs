@@ -36,7 +36,7 @@ namespace ZenveTro
         /// </summary>
         internal static Button CreateDialogButton(string text, bool primary)
         {
-            var button = new Button
+            return new Button
             {
                 Content = text,
                 Width = double.NaN,
@@ -51,7 +51,6 @@ namespace ZenveTro
                 BorderThickness = new Thickness(0),
                 Padding = new Thickness(20, 0, 20, 0)
             };
-            return button;
         }
 
         /// <summary>
@@ -82,6 +81,6 @@ namespace ZenveTro
         /// </summary>
         private sealed record RemoteCopyStep(string Source, string RelativePath, bool IsDirectory);
         private sealed record RemoteCopyPlan(string Source, string Destination, string DisplayName, bool IsDirectory, List<RemoteCopyStep> Steps);
-        private sealed partial record DriveSnapshot(string Name, string Path, string Label, ImageSource? Icon);
+        private sealed record DriveSnapshot(string Name, string Path, string Label, ImageSource? Icon);
     }
 }

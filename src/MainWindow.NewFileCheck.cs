@@ -9,8 +9,6 @@ namespace ZenveTro;
 
 public partial class MainWindow
 {
-    // 신규파일 확인
-
     #region 신규파일 확인
     private async Task CheckNewFileEventsAsync(CancellationToken token, bool notify)
     {

@@ -464,7 +464,7 @@ public partial class MainWindow
                 position.X, position.Y, SystemParameters.MinimumHorizontalDragDistance, SystemParameters.MinimumVerticalDragDistance))
             return;
         var items = list.SelectedItems.OfType<FileItem>().Where(x => x.Name != ".." && !x.IsRenaming).ToList();
-        if (items.Count == 0 || BlockTrashSelectionExport(list)) return;
+        if (items.Count == 0 || IsTrashSelectionExportBlocked(list)) return;
 
         _renameTimer.Stop();
         _lastClickedItem = null;

@@ -68,7 +68,7 @@ public partial class MainWindow : Window
     private static List<NewFileEvent> CollapseDuplicateNewFileEvents(IEnumerable<NewFileEvent> source)
     {
         var result = new List<NewFileEvent>();
-        var lastSeen = new Dictionary<string, DateTime>(StringComparer.Ordinal);
+        var lastKept = new Dictionary<string, DateTime>(StringComparer.Ordinal);
         var eventGroupWindow = TimeSpan.FromSeconds(120);
 
         // Sorting by time, then EventKey, makes the result deterministic. The window is measured
@@ -77,16 +77,16 @@ public partial class MainWindow : Window
         foreach (var item in source.OrderBy(x => x.Timestamp).ThenBy(x => x.EventKey, StringComparer.Ordinal))
         {
             var key = GetNewFileIdentityKey(item);
-            if (lastSeen.TryGetValue(key, out var prev) &&
-                item.Timestamp >= prev &&
-                item.Timestamp - prev <= eventGroupWindow)
+            if (lastKept.TryGetValue(key, out var lastKeptAt) &&
+                item.Timestamp >= lastKeptAt &&
+                item.Timestamp - lastKeptAt <= eventGroupWindow)
             {
                 continue;
             }
 
-            // lastSeen is only advanced when an event is kept, so a steady stream of repeats
+            // A key's time is only advanced when an event is kept, so a steady stream of repeats
             // cannot hide every later event.
-            lastSeen[key] = item.Timestamp;
+            lastKept[key] = item.Timestamp;
             result.Add(item);
         }
         return result;
@@ -328,7 +328,7 @@ public partial class MainWindow : Window
             // compared the same way.
             var parent = file.FullPath[..(file.FullPath.LastIndexOf('/') + 1)];
 
-            var items = lvRemote.Items.Cast<object>().OfType<FileItem>()
+            var items = lvRemote.Items.OfType<FileItem>()
                 .Where(x => !x.IsDirectory
                             && x.Name != ".."
                             && PreviewSession.Kind(x.Name) == kind
@@ -537,7 +537,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task<FluentFTP.FtpStatus> UploadStagedAsync(TransferTaskInfo task, bool overwrite, IProgress<FtpProgress> progress, CancellationToken token)
+    private async Task<FtpStatus> UploadStagedAsync(TransferTaskInfo task, bool overwrite, IProgress<FtpProgress> progress, CancellationToken token)
     {
         var remoteDir = task.RemotePath[..(task.RemotePath.LastIndexOf('/') + 1)];
         // The stage and backup sit in the target's own folder, so committing is a rename inside
@@ -630,7 +630,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task<FluentFTP.FtpStatus> DownloadStagedAsync(TransferTaskInfo task, bool overwrite, IProgress<FtpProgress> progress, CancellationToken token)
+    private async Task<FtpStatus> DownloadStagedAsync(TransferTaskInfo task, bool overwrite, IProgress<FtpProgress> progress, CancellationToken token)
     {
         var targetDir = Path.GetDirectoryName(Path.GetFullPath(task.LocalPath))!;
         var stage = Path.Combine(targetDir, ".briravan-download-" + Guid.NewGuid().ToString("N") + ".tmp");

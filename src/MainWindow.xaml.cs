@@ -77,7 +77,7 @@ namespace ZenveTro
             };
             try
             {
-                ZenveTro.Localization.WindowPolicy.Prepare(window).ShowDialog();
+                WindowPolicy.Prepare(window).ShowDialog();
             }
             finally
             {
@@ -221,10 +221,10 @@ namespace ZenveTro
         }
 
         /// <summary>
-        /// Blocks export from the remote list while browsing the bin, or when any selected item
-        /// lies under the bin path.
+        /// Export from the remote list is blocked while browsing the bin, or when any selected
+        /// item lies under the bin path.
         /// </summary>
-        private bool BlockTrashSelectionExport(ListView list)
+        private bool IsTrashSelectionExportBlocked(ListView list)
         {
             return ReferenceEquals(list, lvRemote) &&
                    (IsRemoteTrashMode ||
@@ -248,8 +248,8 @@ namespace ZenveTro
         private bool IsTrashExportDrag(DragEventArgs e)
         {
             return e.Data.GetData("SourceListView") as string != "lvLocal" &&
-                   e.Data.GetData("FtpFileItems") is List<FileItem> f &&
-                   f.Any(item => IsRemoteTrashExportPath(item.FullPath));
+                   e.Data.GetData("FtpFileItems") is List<FileItem> draggedItems &&
+                   draggedItems.Any(item => IsRemoteTrashExportPath(item.FullPath));
         }
 
         private bool IsTrashDragBlocked()
@@ -408,11 +408,11 @@ namespace ZenveTro
         {
             if (!AppSettings.Config.NewFileNotificationEnabled || items == null || items.Count == 0) return;
 
-            var safe = items
+            var latestEvents = items
                 .GroupBy(GetNewFileIdentityKey, StringComparer.Ordinal)
                 .Select(group => group.OrderByDescending(x => x.Timestamp).First())
                 .ToList();
-            if (safe.Count == 0) return;
+            if (latestEvents.Count == 0) return;
 
             EnsureTrayIcon();
             if (_trayIcon == null) return;
@@ -420,11 +420,11 @@ namespace ZenveTro
             bool wasVisibleToUser = IsVisible && ShowInTaskbar;
             _trayIcon.Visible = true;
             _trayIcon.BalloonTipTitle = L.T("BRIRAVAN 접속기 - 신규 파일");
-            string names = string.Join(", ", safe.Take(3).Select(x => x.Name));
-            if (safe.Count > 3) names += L.F($" 외 {safe.Count - 3}개");
-            _trayIcon.BalloonTipText = safe.Count == 1
-                ? L.F($"신규 파일이 올라왔습니다.\n{safe[0].Name}")
-                : L.F($"신규 파일 {safe.Count}개가 올라왔습니다.\n{names}");
+            string names = string.Join(", ", latestEvents.Take(3).Select(x => x.Name));
+            if (latestEvents.Count > 3) names += L.F($" 외 {latestEvents.Count - 3}개");
+            _trayIcon.BalloonTipText = latestEvents.Count == 1
+                ? L.F($"신규 파일이 올라왔습니다.\n{latestEvents[0].Name}")
+                : L.F($"신규 파일 {latestEvents.Count}개가 올라왔습니다.\n{names}");
             _trayIcon.BalloonTipIcon = WinForms.ToolTipIcon.Info;
             _trayIcon.ShowBalloonTip(6000);
 
@@ -590,8 +590,8 @@ namespace ZenveTro
             {
                 if (entry.Tag is string raw && raw != "DUMMY")
                 {
-                    string item = NormalizeRemotePath(raw);
-                    if (IsSameOrChildRemotePath(item, oldRoot)) entry.Tag = newRoot + item[oldRoot.Length..];
+                    string normalized = NormalizeRemotePath(raw);
+                    if (IsSameOrChildRemotePath(normalized, oldRoot)) entry.Tag = newRoot + normalized[oldRoot.Length..];
                 }
                 foreach (var child in entry.Items.OfType<TreeViewItem>()) Rebase(child);
             }
@@ -616,9 +616,9 @@ namespace ZenveTro
             if (string.IsNullOrEmpty(path)) return null;
             string normalized = isLocal ? path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) : NormalizeRemotePath(path);
 
-            foreach (var obj in items)
+            foreach (var entry in items)
             {
-                if (obj is TreeViewItem item)
+                if (entry is TreeViewItem item)
                 {
                     string tag = item.Tag?.ToString() ?? "";
                     string itemNorm = isLocal ? tag.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) : NormalizeRemotePath(tag);
@@ -646,7 +646,7 @@ namespace ZenveTro
             string normalized = path.Trim().Replace('\\', '/');
             if (!normalized.StartsWith('/')) normalized = "/" + normalized;
 
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
             foreach (string part in normalized.Split('/', StringSplitOptions.RemoveEmptyEntries))
             {
                 if (part == ".") continue;

@@ -40,7 +40,7 @@ public partial class MainWindow
                 return;
             }
             bool isLocal = sourceListView == lvLocal;
-            if (BlockTrashSelectionExport(sourceListView))
+            if (IsTrashSelectionExportBlocked(sourceListView))
             {
                 return;
             }
@@ -177,7 +177,7 @@ public partial class MainWindow
 
     private void MenuCopy_Click(object sender, RoutedEventArgs e)
     {
-        if (_lastActiveListView == null || BlockTrashSelectionExport(_lastActiveListView))
+        if (_lastActiveListView == null || IsTrashSelectionExportBlocked(_lastActiveListView))
         {
             return;
         }
@@ -197,7 +197,7 @@ public partial class MainWindow
 
     private void MenuCut_Click(object sender, RoutedEventArgs e)
     {
-        if (_lastActiveListView == null || BlockTrashSelectionExport(_lastActiveListView))
+        if (_lastActiveListView == null || IsTrashSelectionExportBlocked(_lastActiveListView))
         {
             return;
         }
@@ -703,7 +703,7 @@ public partial class MainWindow
 
     private async void MenuRemoteDownload_Click(object sender, RoutedEventArgs e)
     {
-        if (BlockTrashSelectionExport(lvRemote))
+        if (IsTrashSelectionExportBlocked(lvRemote))
         {
             return;
         }
