@@ -415,9 +415,8 @@ public partial class MainWindow
             // 권한 또는 프로토콜 때문에 목록 조회가 막힌 서버는 이 경로의 실제 존재 여부를 직접 확인한다.
             return await ExecuteFtpReadAsync(async () =>
             {
-                bool exists = await _ftpClient!.FileExists(FtpPathPolicy.Checked(remotePath))
+                return await _ftpClient!.FileExists(FtpPathPolicy.Checked(remotePath))
                     || await _ftpClient!.DirectoryExists(FtpPathPolicy.Checked(remotePath));
-                return exists;
             }, () => !_cancelAllTransfer && !(_transferCts?.IsCancellationRequested ?? false));
         }
     }

@@ -121,17 +121,16 @@ public partial class MainWindow
                             }
                             if (!overwriteAll)
                             {
-                                bool isSkipAll;
-                                // With skip-all ticked, the dialog result picks overwrite-all or
-                                // skip-all for the rest of the batch. Without it, anything but
+                                // With apply-to-all ticked, the dialog result picks overwrite-all
+                                // or skip-all for the rest of the batch. Without it, anything but
                                 // true skips only this item.
-                                bool? r = ShowOverwriteDialog(item.Name, out isSkipAll);
-                                if (isSkipAll)
+                                bool? answer = ShowOverwriteDialog(item.Name, out bool applyToAll);
+                                if (applyToAll)
                                 {
-                                    if (r == true) { overwriteAll = true; }
+                                    if (answer == true) { overwriteAll = true; }
                                     else { skipAll = true; continue; }
                                 }
-                                else if (r != true)
+                                else if (answer != true)
                                 {
                                     continue;
                                 }
@@ -315,14 +314,13 @@ public partial class MainWindow
                             }
                             if (!overwriteAll)
                             {
-                                bool isSkipAll;
-                                bool? r = ShowOverwriteDialog(item.Name, out isSkipAll);
-                                if (isSkipAll)
+                                bool? answer = ShowOverwriteDialog(item.Name, out bool applyToAll);
+                                if (applyToAll)
                                 {
-                                    if (r == true) { overwriteAll = true; }
+                                    if (answer == true) { overwriteAll = true; }
                                     else { skipAll = true; continue; }
                                 }
-                                else if (r != true)
+                                else if (answer != true)
                                 {
                                     continue;
                                 }
