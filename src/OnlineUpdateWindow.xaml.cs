@@ -28,7 +28,7 @@ public partial class OnlineUpdateWindow : Window
         DetailText.Text = L.T("새로운 업데이트가 있습니다. 아래 패치 내용을 확인한 후 설치할지 선택하세요.");
         // Each release note becomes one bulleted line, e.g. two notes give two lines starting with
         // "•  ".
-        NotesText.Text = string.Join("\n", Array.ConvertAll(available.Manifest.NotesKo, x => "•  " + x));
+        NotesText.Text = string.Join("\n", Array.ConvertAll(available.Manifest.NotesKo, note => "•  " + note));
     }
 
     private void LaterButton_Click(object sender, RoutedEventArgs e) => Close();

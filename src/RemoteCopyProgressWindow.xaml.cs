@@ -106,11 +106,11 @@ public partial class RemoteCopyProgressWindow : Window
         if (!_isRunning || _cancelRequested) return;
         CurrentFileText.Text = status.Name;
         PhaseText.Text = status.Phase;
-        double file = status.FileLength > 0 ? 100.0 * status.FileBytes / status.FileLength : 0;
+        double filePercent = status.FileLength > 0 ? 100.0 * status.FileBytes / status.FileLength : 0;
         // Byte progress is preferred; without a byte total, file count is used, else zero.
         double overall = status.TotalBytes > 0 ? 100.0 * status.Bytes / status.TotalBytes
             : status.TotalFiles > 0 ? 100.0 * status.Files / status.TotalFiles : 0;
-        FileProgress.Value = Math.Clamp(file, 0, 100);
+        FileProgress.Value = Math.Clamp(filePercent, 0, 100);
         OverallProgress.Value = Math.Clamp(overall, 0, 100);
         FilePercentText.Text = L.F($"{FileProgress.Value:F0}%");
         OverallPercentText.Text = L.F($"{OverallProgress.Value:F0}%");

@@ -39,9 +39,9 @@ internal static class TransferFailurePolicy
                 return capacity.Remote ? TransferFailureKind.RemoteCapacity : TransferFailureKind.LocalCapacity;
             if (current is FtpCommandException command)
             {
-                var completion = command.CompletionCode;
+                var code = command.CompletionCode;
                 // "is" binds before "&&", so this reads upload && (code is "452" or "552").
-                if (upload && completion is "452" or "552")
+                if (upload && code is "452" or "552")
                     return TransferFailureKind.RemoteCapacity;
                 var message = command.Message.ToLowerInvariant();
                 if (upload && (message.Contains("no space left on device") || message.Contains("disk quota exceeded") ||
@@ -49,11 +49,11 @@ internal static class TransferFailurePolicy
                     return TransferFailureKind.RemoteCapacity;
                 // A 550 that reads as a permission error is access, for uploads and downloads
                 // alike.
-                if (command.CompletionCode == "550" && (message.Contains("permission denied") || message.Contains("access denied") || message.Contains("not permitted")))
+                if (code == "550" && (message.Contains("permission denied") || message.Contains("access denied") || message.Contains("not permitted")))
                     return TransferFailureKind.RemoteAccess;
                 // Pattern precedence makes this upload && writing && (code is "550" or "451") &&
                 // the message is not about permission.
-                if (upload && writing && completion is "550" or "451" &&
+                if (upload && writing && code is "550" or "451" &&
                     !message.Contains("permission denied") && !message.Contains("access denied") && !message.Contains("not permitted"))
                     return TransferFailureKind.RemoteWrite;
             }
@@ -98,7 +98,7 @@ internal static class TransferFailurePolicy
     {
         // Only the bytes beyond the existing file need space: 100 incoming over 40 existing needs
         // 60, and a negative existing size counts as 0.
-        return Math.Max(0L, incoming - Math.Max(0L, existing));
+        return Math.Max(0, incoming - Math.Max(0, existing));
     }
 
     public static bool Insufficient(long? available, long growth)

@@ -1,4 +1,3 @@
-#pragma warning disable CS0067
 using FluentFTP;
 using ZenveTro.Localization;
 using System;
@@ -347,12 +346,12 @@ namespace ZenveTro
             _summaryTimer.Stop();
             _transferQueue.CollectionChanged -= TransferQueue_CollectionChanged;
             // 항목 핸들러와 표시 상태를 명시적으로 되돌려, 닫힌 이 창이 포커스/진행 상태를 계속 갱신하는 일을 막습니다.
-            foreach (var q in _attached.ToArray())
+            foreach (var item in _attached.ToArray())
             {
-                DetachItem(q);
+                DetachItem(item);
                 // IsCurrent is reset because the same items may be shown by another window after
                 // this one is closed.
-                q.IsCurrent = false;
+                item.IsCurrent = false;
             }
             _stats.Clear();
             _currentItem = null;
@@ -377,4 +376,3 @@ namespace ZenveTro
         }
     }
 }
-#pragma warning restore CS0067

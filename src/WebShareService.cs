@@ -212,9 +212,9 @@ namespace ZenveTro
             {
                 Today = root.TryGetProperty("today", out var today) ? today.GetString() ?? string.Empty : string.Empty
             };
-            if (root.TryGetProperty("shares", out var list) && list.ValueKind == JsonValueKind.Array)
+            if (root.TryGetProperty("shares", out var shareArray) && shareArray.ValueKind == JsonValueKind.Array)
             {
-                foreach (var item in list.EnumerateArray())
+                foreach (var item in shareArray.EnumerateArray())
                 {
                     result.Shares.Add(new WebShareItem
                     {
@@ -246,9 +246,9 @@ namespace ZenveTro
             var root = doc.RootElement;
             ThrowIfApiError(root, Localization.L.T("웹공유 링크 생성에 실패했습니다."));
             var links = new List<WebShareCreatedLink>();
-            if (root.TryGetProperty("links", out var arr) && arr.ValueKind == JsonValueKind.Array)
+            if (root.TryGetProperty("links", out var linkArray) && linkArray.ValueKind == JsonValueKind.Array)
             {
-                foreach (var item in arr.EnumerateArray())
+                foreach (var item in linkArray.EnumerateArray())
                 {
                     links.Add(new WebShareCreatedLink
                     {

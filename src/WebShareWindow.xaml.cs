@@ -29,14 +29,14 @@ namespace ZenveTro
 
             // Escape closes the dialog. Marking the key handled keeps it from reaching child
             // controls, such as an open DatePicker.
-            base.PreviewKeyDown += new System.Windows.Input.KeyEventHandler(delegate(object _, System.Windows.Input.KeyEventArgs e)
+            PreviewKeyDown += (_, e) =>
             {
                 if (e.Key == Key.Escape)
                 {
                     e.Handled = true;
                     Close();
                 }
-            });
+            };
 
             DialogTitleBar.HideSystemButtons(this);
             _service = service;
@@ -85,10 +85,9 @@ namespace ZenveTro
                     .OrderByDescending(x => x.CreatedAt, StringComparer.Ordinal)
                     .ToList();
 
-                DateTime today;
                 // The server's date, not the local clock, limits the earliest date the pickers
                 // display. If it cannot be parsed, the previous limit (or none) remains.
-                if (DateTime.TryParse(result.Today, out today))
+                if (DateTime.TryParse(result.Today, out var today))
                 {
                     dpCreateExpiry.DisplayDateStart = today;
                     dpManageExpiry.DisplayDateStart = today;
@@ -212,12 +211,11 @@ namespace ZenveTro
                 return;
             }
 
-            DateTime expiry;
             // If ExpiresDate cannot be parsed, the picker is empty. Applying without picking a
             // date would then send "" and make the link unlimited.
-            dpManageExpiry.SelectedDate = DateTime.TryParse(_selectedShare.ExpiresDate, out expiry)
+            dpManageExpiry.SelectedDate = DateTime.TryParse(_selectedShare.ExpiresDate, out var expiry)
                 ? expiry
-                : (DateTime?)null;
+                : null;
             SetBusy(_busy, null);
         }
 

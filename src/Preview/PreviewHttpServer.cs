@@ -102,24 +102,24 @@ internal sealed class PreviewHttpServer : IDisposable {
         // Bytes after the blank line mean a body or pipelined request; both are refused, since
         // only bodiless GET/HEAD is served.
         if(end < 0 || end != used) { await HeadersAsync(stream, 400, "text/plain", 0, "", ct); return; }
-        var raw = Encoding.ASCII.GetString(header, 0, end).Split("\r\n");
-        var request = raw[0].Split(' ');
+        var headerLines = Encoding.ASCII.GetString(header, 0, end).Split("\r\n");
+        var request = headerLines[0].Split(' ');
         // Paths starting with "//" are refused because new Uri(Origin, path) would read them as a
         // different host.
         if(request.Length != 3 || (request[0] != "GET" && request[0] != "HEAD") || !request[1].StartsWith('/') || request[1].StartsWith("//") || request[2] != "HTTP/1.1") { await HeadersAsync(stream, 400, "text/plain", 0, "", ct); return; }
-        var h = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // Duplicate headers are rejected rather than merged, so Host, Cookie or Origin cannot be
         // given twice with different values.
-        foreach(var line in raw.Skip(1).Where(x => x.Length > 0)) { var i = line.IndexOf(':'); if(i < 1 || !h.TryAdd(line[..i], line[(i + 1)..].Trim())) { await HeadersAsync(stream, 400, "text/plain", 0, "", ct); return; } }
+        foreach(var line in headerLines.Skip(1).Where(x => x.Length > 0)) { var i = line.IndexOf(':'); if(i < 1 || !headers.TryAdd(line[..i], line[(i + 1)..].Trim())) { await HeadersAsync(stream, 400, "text/plain", 0, "", ct); return; } }
         // Host must equal this server's authority exactly, which turns away requests made through
         // a rebound DNS name.
-        if(!h.TryGetValue("Host", out var host) || host != Origin.Authority || h.ContainsKey("Transfer-Encoding") || (h.TryGetValue("Content-Length", out var length) && length != "0")) { await HeadersAsync(stream, 403, "text/plain", 0, "", ct); return; }
+        if(!headers.TryGetValue("Host", out var host) || host != Origin.Authority || headers.ContainsKey("Transfer-Encoding") || (headers.TryGetValue("Content-Length", out var length) && length != "0")) { await HeadersAsync(stream, 403, "text/plain", 0, "", ct); return; }
         // Headers are checked only when present; a browser request from another site carries one
         // of them and is refused.
-        if((h.TryGetValue("Origin", out var originValue) && originValue != Origin.GetLeftPart(UriPartial.Authority)) || (h.TryGetValue("Sec-Fetch-Site", out var site) && site is not ("same-origin" or "none"))) { await HeadersAsync(stream, 403, "text/plain", 0, "", ct); return; }
+        if((headers.TryGetValue("Origin", out var originValue) && originValue != Origin.GetLeftPart(UriPartial.Authority)) || (headers.TryGetValue("Sec-Fetch-Site", out var site) && site is not ("same-origin" or "none"))) { await HeadersAsync(stream, 403, "text/plain", 0, "", ct); return; }
         // The cookie must appear as an exact name=value pair among the semicolon-separated
         // entries.
-        if(!h.TryGetValue("Cookie", out var cookie) || !cookie.Split(';').Any(x => x.Trim() == expected)) { await HeadersAsync(stream, 401, "text/plain", 0, "", ct); return; }
+        if(!headers.TryGetValue("Cookie", out var cookie) || !cookie.Split(';').Any(x => x.Trim() == expected)) { await HeadersAsync(stream, 401, "text/plain", 0, "", ct); return; }
         var uri = new Uri(Origin, request[1]);
         if(!IsLocal(uri.AbsoluteUri)) { await HeadersAsync(stream, 403, "text/plain", 0, "", ct); return; }
         bool head = request[0] == "HEAD", started = false;
@@ -131,19 +131,19 @@ internal sealed class PreviewHttpServer : IDisposable {
                 // "/content/" is 9 characters, so the rest of the path must be a file index within
                 // the session list.
                 if(!int.TryParse(uri.AbsolutePath[9..], out int index) || index < 0 || index >= _session.Files.Count) { await HeadersAsync(stream, 404, "text/plain", 0, "", ct); return; }
-                h.TryGetValue("Range", out var preparingRange);
+                headers.TryGetValue("Range", out var range);
                 var kind = PreviewSession.Kind(_session.Files[index].Name);
                 bool media = kind is "audio" or "video", image = kind == "image";
                 // Audio, video, PDF and range-less image requests are streamed; the callback sets
                 // started once headers are written so errors after that send no second status
                 // line.
-                if(media || PreviewSession.Kind(_session.Files[index].Name) == "pdf" || (image && preparingRange == null)) {
-                    await _session.StreamFtpMediaAsync(index, preparingRange, head, stream, async (status, mime, count, extra) => { await HeadersAsync(stream, status, mime, count, extra, ct); started = true; }, ct);
+                if(media || kind == "pdf" || (image && range == null)) {
+                    await _session.StreamFtpMediaAsync(index, range, head, stream, async (status, mime, count, extra) => { await HeadersAsync(stream, status, mime, count, extra, ct); started = true; }, ct);
                     return;
                 }
                 // HEAD asks only for the first byte, since headers are all it needs; chunk limit
                 // is 64 KiB for media and 4 MiB otherwise.
-                var content = await _session.ReadAsync(index, head ? "bytes=0-0" : preparingRange, ct, media ? 65536 : 4_194_304);
+                var content = await _session.ReadAsync(index, head ? "bytes=0-0" : range, ct, media ? 65536 : 4_194_304);
                 string headersExtra = "Accept-Ranges: bytes\r\n" + (content.ContentRange == null ? "" : "Content-Range: " + content.ContentRange + "\r\n");
                 await HeadersAsync(stream, content.Status, content.Mime, content.Bytes.Length, headersExtra, ct); started = true;
                 if(!head) { await stream.WriteAsync(content.Bytes, ct); }
