@@ -135,7 +135,7 @@ public partial class MainWindow : Window
             }
             // The dialog has to run on the window's dispatcher thread, while the copy calls this
             // from its own context.
-            return await owner.Dispatcher.InvokeAsync(new Func<bool>(prompt.AskOverwrite));
+            return await owner.Dispatcher.InvokeAsync(prompt.AskOverwrite);
         }
 
         /// <summary>
@@ -178,16 +178,16 @@ public partial class MainWindow : Window
             // A cancellation that arrives while the prompt is queued on the dispatcher throws here
             // rather than showing the dialog.
             scope.cancel.Token.ThrowIfCancellationRequested();
-            bool? flag = scope.owner.ShowOverwriteDialog(Path.GetFileName(path), out bool applyToAll, scope.window);
+            bool? answer = scope.owner.ShowOverwriteDialog(Path.GetFileName(path), out bool applyToAll, scope.window);
             // With apply-to-all ticked, exactly one of overwriteAll and skipAll becomes true; a
             // dismissed dialog (null) counts as skip for all.
             if (applyToAll)
             {
-                scope.overwriteAll = flag.GetValueOrDefault();
-                scope.skipAll = !flag.GetValueOrDefault();
+                scope.overwriteAll = answer.GetValueOrDefault();
+                scope.skipAll = !answer.GetValueOrDefault();
             }
             // A null result from the dialog is treated as "do not overwrite".
-            return flag.GetValueOrDefault();
+            return answer.GetValueOrDefault();
         }
     }
 }
